@@ -2,26 +2,17 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Sydavo.ApplicationSertvices.TransactionRequests.Crypto;
 using Sydavo.Contracts.Accounts;
 using Sydavo.Contracts.BankTransactions;
 using Sydavo.Contracts.CryptocurrencyWallets;
-using Sydavo.Contracts.Cryptocurrency;
-using Sydavo.Contracts.Digipays;
-using Sydavo.Contracts.Globals;
+using Sydavo.Contracts.Cryptocurrencies;
 using Sydavo.Contracts.Loyalties;
 using Sydavo.Contracts.TransactionRequests.Dealings;
-using Sydavo.Contracts.TransactionRequests.Payment;
 using Sydavo.Contracts.UserBankAccounts;
 using Sydavo.Domains.BankTransactions;
 using Sydavo.Domains.TransactionRequests.Dealings;
 using Sydavo.Dtos.BankTransactions;
-using Sydavo.Dtos.BankTransactions.Validators;
-using Sydavo.Dtos.Digipays.Validators;
-using Sydavo.Dtos.TransactionRequests.Crypto;
-using Sydavo.Dtos.TransactionRequests.Crypto.Validators;
 using Sydavo.Dtos.TransactionRequests.Dealings;
-using Sydavo.Dtos.TransactionRequests.Dealings.Validators;
 using Sydavo.Pakages.BaseServices;
 using Sydavo.Pakages.Exceptions;
 using Microsoft.EntityFrameworkCore;
@@ -32,8 +23,8 @@ namespace Sydavo.ApplicationSertvices.TransactionRequests.Dealings
     public partial class BuyTransactionRequestService : BaseService<BuyTransactionRequest, Guid, BuyTransactionRequestService>,
         IBuyTransactionRequestService
     {
-        public async Task<GetPaymentRequestResultDto> PayStep2ByCryptocurrencyToSydavoWalletAsync(
-            BaseToSydavoWalletBuyRequestStep2Dto model,
+        public async Task<GetPaymentRequestResultDto> BuyRequestStep2CreditSelfAsync(
+            CreditCardToSelfWalletBuyRequestStep2Dto model,
             CancellationToken cancellationToken)
         {
             #region Model
@@ -51,7 +42,7 @@ namespace Sydavo.ApplicationSertvices.TransactionRequests.Dealings
                 .ThenInclude(c => c.Prices.Where(c => !c.IsDeleted && c.Published))
                 .FirstOrDefaultAsync(c => c.Id == model.Id
                                           && c.TransactionRequest.UserId == model.UserId
-                                          && (int)c.TransactionState == (int)(BuyTransactionStates.WatingUserStep2)
+                                          && (int)c.TransactionState == (int)(Pakages.Enums.TransactionState.Pending)
                                           && !c.IsDeleted, cancellationToken);
 
             if (buyRequest == null)

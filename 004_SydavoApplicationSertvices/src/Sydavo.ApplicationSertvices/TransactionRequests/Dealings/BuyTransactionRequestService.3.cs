@@ -1,10 +1,8 @@
 using Sydavo.Contracts.TransactionRequests.Dealings;
-using Sydavo.Domains.Coupons;
 using Sydavo.Domains.TransactionRequests;
 using Sydavo.Domains.TransactionRequests.Dealings;
 using Sydavo.Dtos;
 using Sydavo.ExternalServices;
-using Sydavo.ExternalServices.Contracts;
 using Sydavo.Infrastructures.Commons;
 using Sydavo.Mappers;
 using Sydavo.Pakages.BaseServices;

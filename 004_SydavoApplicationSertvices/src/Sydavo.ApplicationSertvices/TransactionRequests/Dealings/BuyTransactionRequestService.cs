@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Sydavo.Contracts.TransactionRequests.Dealings;
 using Sydavo.Domains.TransactionRequests.Dealings;
-using Sydavo.Pakages.DataWithExceptionHandling;
 using Sydavo.Contracts.CryptocurrencyWallets;
 using Sydavo.Contracts.Loyalties;
 using Sydavo.Contracts.UserBankAccounts;
@@ -18,20 +17,18 @@ using Sydavo.Contracts.BankTransactions;
 using Sydavo.Contracts.Cryptocurrencies;
 using Sydavo.Domains.Loyalties;
 using Microsoft.Extensions.Logging;
-using Sydavo.Pakages.ApiResponses.ApiPaginations;
 using Sydavo.Pakages.Enums;
 using Sydavo.Domains.CryptocurrencyWallets;
 using System.Collections.Generic;
 using Sydavo.Domains.Cryptocurrencies;
 using Sydavo.Pakages.Entities;
-using Sydavo.Domains.Transactions;
 
 namespace Sydavo.ApplicationSertvices.TransactionRequests.Dealings;
 
 public partial class BuyTransactionRequestService : BaseService<BuyTransactionRequest, Guid, BuyTransactionRequestService>, IBuyTransactionRequestService
 {
     #region CreateStep2BuyWithCreditIranCash
-    public async Task<GetPaymentRequestResultDto> CreateStep2BuyWithCreditIranCash(
+    public async Task<GetPaymentRequestResultDto> BuyRequestStep2CreditSydavoAsync(
         CreditCardToSydavoWalletBuyRequestStep2Dto model, CancellationToken cancellationToken)
     {
         if (model.CardNumber == null)
@@ -45,7 +42,7 @@ public partial class BuyTransactionRequestService : BaseService<BuyTransactionRe
                                     .ThenInclude(c => c.Prices.Where(c => !c.IsDeleted && c.Published))
                                     .FirstOrDefaultAsync(c => c.Id == model.Id &&
                             c.TransactionRequest.UserId == model.UserId &&
-                            c.TransactionState == TransactionState.Queue &&
+                            c.TransactionState == TransactionState.Pending &&
                             !c.IsDeleted, cancellationToken);
         if (buyRequest == null)
         {

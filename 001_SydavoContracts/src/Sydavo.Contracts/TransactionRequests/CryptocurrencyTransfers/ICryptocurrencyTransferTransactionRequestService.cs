@@ -1,0 +1,8 @@
+using Sydavo.Domains.TransactionRequests.CryptocurrencyTransfers;
+using Sydavo.Pakages.Contracts;
+
+namespace Sydavo.Contracts.TransactionRequests.CryptocurrencyTransfers;
+
+public interface ICryptocurrencyTransferTransactionRequestService : IBaseService<CryptocurrencyTransferTransactionRequest, Guid>
+{
+}

@@ -1,0 +1,3 @@
+namespace Sydavo.Pakages.ApiResponses;
+
+public record ValidationError(string Field, string Message);

@@ -1,0 +1,56 @@
+// Stand-in for the Kavenegar SMS client (package "Kavenegar", not served here): only the members
+// that Sydavo calls. Each message is delivered into an outbox file, one JSON line per message,
+// named by the environment variable KAVENEGAR_OUTBOX (default: kavenegar-outbox.jsonl in the
+// system's temp folder), so that a person or a test can read the code that was sent.
+using System.Text.Json;
+
+namespace Kavenegar;
+
+public class SendResult
+{
+    public long MessageId { get; set; }
+
+    public string Receptor { get; set; } = "";
+
+    public string Message { get; set; } = "";
+
+    public int Status { get; set; }
+}
+
+public class KavenegarApi
+{
+    private static readonly SemaphoreSlim Lock = new(1, 1);
+    private readonly string _apiKey;
+
+    public KavenegarApi(string apiKey) => _apiKey = apiKey;
+
+    public static string OutboxPath => Environment.GetEnvironmentVariable("KAVENEGAR_OUTBOX")
+                                       ?? Path.Combine(Path.GetTempPath(), "kavenegar-outbox.jsonl");
+
+    public Task<SendResult> Send(string sender, string receptor, string message)
+        => DeliverAsync(sender, receptor, message, null);
+
+    public Task<SendResult> VerifyLookup(string receptor, string token, string template)
+        => DeliverAsync(null, receptor, token, template);
+
+    private async Task<SendResult> DeliverAsync(string? sender, string receptor, string message, string? template)
+    {
+        if (string.IsNullOrWhiteSpace(_apiKey))
+            throw new InvalidOperationException("Kavenegar API key is empty.");
+        if (string.IsNullOrWhiteSpace(receptor))
+            throw new ArgumentException("Receptor is empty.", nameof(receptor));
+
+        var result = new SendResult { MessageId = DateTime.UtcNow.Ticks, Receptor = receptor, Message = message, Status = 1 };
+        var line = JsonSerializer.Serialize(new { result.MessageId, sender, receptor, message, template, date = DateTime.Now });
+        await Lock.WaitAsync();
+        try
+        {
+            await File.AppendAllTextAsync(OutboxPath, line + Environment.NewLine);
+        }
+        finally
+        {
+            Lock.Release();
+        }
+        return result;
+    }
+}
