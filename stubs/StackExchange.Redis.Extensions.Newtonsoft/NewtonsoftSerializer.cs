@@ -12,7 +12,7 @@ public class NewtonsoftSerializer : ISerializer
 
     public NewtonsoftSerializer(JsonSerializerSettings? settings = null) => _settings = settings ?? new JsonSerializerSettings();
 
-    public byte[] Serialize<T>(T item) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(item, _settings));
+    public byte[] Serialize<T>(T? item) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(item, _settings));
 
     public T Deserialize<T>(byte[] serializedObject)
         => JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(serializedObject), _settings)!;

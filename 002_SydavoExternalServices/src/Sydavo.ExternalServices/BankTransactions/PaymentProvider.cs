@@ -71,7 +71,7 @@ public class PaymentProvider : IPaymentProvider
             }
             var badResaultString = await response.Content.ReadAsStringAsync(cancellationToken);
             var badResaultObject = JsonConvert.DeserializeObject<GetErrorResponse>(badResaultString);
-            _logger.LogError("{factor:{Factor},mobile:{Mobile},card:{Card},status:{Status},Errors:[{Errors}]}",
+            _logger.LogError("{{factor:{Factor},mobile:{Mobile},card:{Card},status:{Status},Errors:[{Errors}]}}",
             factorNumber,mobile,cardNumber, badResaultObject.Status, string.Join(',', badResaultObject.Errors));
 
 
@@ -116,7 +116,7 @@ public class PaymentProvider : IPaymentProvider
             }
             var badResaultString = await response.Content.ReadAsStringAsync(cancellationToken);
             var badResaultObject = JsonConvert.DeserializeObject<GetErrorResponse>(badResaultString);
-            _logger.LogError("{status:{Status},Errors:[{Errors}]}",badResaultObject.Status,string.Join(',',badResaultObject.Errors));
+            _logger.LogError("{{status:{Status},Errors:[{Errors}]}}",badResaultObject.Status,string.Join(',',badResaultObject.Errors));
             throw new BadRequestException($"{{status:{badResaultObject.Status},Errors:[{string.Join(',',badResaultObject.Errors)}]}}");
         }
         catch (Exception e)
@@ -155,7 +155,7 @@ public class PaymentProvider : IPaymentProvider
             }
             var badResaultString = await response.Content.ReadAsStringAsync(cancellationToken);
             var badResaultObject = JsonConvert.DeserializeObject<GetErrorResponse>(badResaultString);
-            _logger.LogError("{status:{Status},Errors:[{Errors}]}",badResaultObject.Status,string.Join(',',badResaultObject.Errors));
+            _logger.LogError("{{status:{Status},Errors:[{Errors}]}}",badResaultObject.Status,string.Join(',',badResaultObject.Errors));
             throw new BadRequestException($"{{status:{badResaultObject.Status},Errors:[{string.Join(',',badResaultObject.Errors)}]}}");
         }
         catch (Exception e)

@@ -72,7 +72,7 @@ public class CryptocurrencyController : SydavoBaseController
         if (ApplicationContext?.UserInfo == null)
             throw new UnauthorizedException();
 
-        _ = await _cryptocurrencyService.AddAsync(model.ToEntity(), cancellationToken: cancellationToken);
+        await _cryptocurrencyService.AddAsync(model.ToEntity(), cancellationToken: cancellationToken);
     }
 
     [HttpPost("{id}/price")]

@@ -84,7 +84,7 @@ public class UserCryptocurrencyWalletController : SydavoBaseController
             throw new NotFoundException("ارز پیدا نشد...");
 
         model.SetUserId(userId!.Value);
-        _ = await _userCryptocurrencyWalletService.AddAsync(model.ToEntity(cryptocurrency),
+        await _userCryptocurrencyWalletService.AddAsync(model.ToEntity(cryptocurrency),
                                                             cancellationToken: cancellationToken);
     }
 

@@ -15,6 +15,8 @@ public class AppSettings
     public ApiConfiguration ApiConfiguration { get; set; } = new();
 
     public LoggerOptions LoggerOptions { get; set; } = new();
+
+    public string UploadPath { get; set; } = "uploads";
 }
 
 public class PaymentSetting

@@ -19,6 +19,9 @@ public static class StartupBootstrapper
         services.Configure<AppSettings>(configuration);
         var appSettings = configuration.Get<AppSettings>();
 
+        //Config logs
+        host.ConfigureLogs(appSettings.LoggerOptions);
+
         //Config Auth Service
         services.AddAAA(configuration);
 
