@@ -22,6 +22,15 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task The_started_program_answers_health_and_swagger()
+    {
+        var client = _factory.Anonymous();
+
+        Assert.Equal("Healthy", await client.GetStringAsync("/health"));
+        Assert.Contains("/api/v2/requests/buy/step1", await client.GetStringAsync("/swagger/v2/swagger.json"));
+    }
+
+    [Fact]
     public async Task Without_a_token_the_api_answers_401()
     {
         var response = await _factory.Anonymous().GetAsync("/api/v2/wallets/fiats");

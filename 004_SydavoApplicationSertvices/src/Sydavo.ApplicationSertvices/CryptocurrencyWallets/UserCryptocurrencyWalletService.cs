@@ -71,6 +71,7 @@ public class UserCryptocurrencyWalletService : BaseService<UserCryptocurrencyWal
 
         if (wallet == null) throw new NotFoundException("چنین ولتی وجود ندارد...");
         wallet.RemoveWallet(address);
+        await _dbContext.SaveChangesAsync(cancellationToken);
     }
 
     #endregion

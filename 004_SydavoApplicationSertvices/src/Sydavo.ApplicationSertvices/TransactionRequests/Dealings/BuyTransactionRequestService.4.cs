@@ -109,6 +109,8 @@ public partial class BuyTransactionRequestService : BaseService<BuyTransactionRe
             .Include(c => c.PriceHistory)
             .Include(c => c.Discount)
             .OrderByDescending(orderByDesc)
+            .Skip((pageNumber - 1) * pageSize)
+            .Take(pageSize)
         .ToListAsync(cancellationToken);
     }
 

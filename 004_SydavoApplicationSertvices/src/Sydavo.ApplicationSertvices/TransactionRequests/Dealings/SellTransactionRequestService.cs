@@ -97,6 +97,8 @@ public class SellTransactionRequestService : BaseService<SellTransactionRequest,
             .Include(c => c.PriceHistory)
             .Include(c => c.Discount)
             .OrderByDescending(orderByDesc)
+            .Skip((pageNumber - 1) * pageSize)
+            .Take(pageSize)
             .ToListAsync(cancellationToken);
     }
 

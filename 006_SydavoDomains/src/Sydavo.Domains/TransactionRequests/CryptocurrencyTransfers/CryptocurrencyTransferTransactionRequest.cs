@@ -10,6 +10,8 @@ public abstract class CryptocurrencyTransferTransactionRequest : BaseEntity<Guid
 {
     public TransactionRequest TransactionRequest { get; protected set; }
 
+    public int CryptocurrencyId { get; protected set; }
+
     public Cryptocurrency Cryptocurrency { get; protected set; }
 
     public UserCryptocurrencyWallet UserCryptocurrencyWallet { get; protected set; }

@@ -30,6 +30,8 @@ public abstract class DealingTransactionRequest : BaseEntity<Guid>
 
     public decimal? TotalPrice { get; protected set; }
 
+    public decimal DiscountPrice { get; protected set; }
+
     public decimal? Fee { get; protected set; }
 
     public decimal? PaidPrice { get; protected set; }
@@ -61,6 +63,7 @@ public abstract class DealingTransactionRequest : BaseEntity<Guid>
             Discount = discount,
             Amount = amount,
             TotalPrice = totalPrice,
+            DiscountPrice = discount?.Calculate(totalPrice) ?? 0,
             PaidPrice = totalPrice
         };
     }
@@ -78,7 +81,7 @@ public abstract class DealingTransactionRequest : BaseEntity<Guid>
             throw new BadRequestException("آدرس کیف پول ضروری است...");
 
         var totalPrice = TotalPrice.GetValueOrDefault();
-        Fee = Math.Max(0, (loyalty?.CalculateFee(totalPrice) ?? 0) - (Discount?.Calculate(totalPrice) ?? 0));
+        Fee = Math.Max(0, (loyalty?.CalculateFee(totalPrice) ?? 0) - DiscountPrice);
         PaidPrice = totalPrice + feeSign * Fee;
         UserCryptocurrencyWallet = cryptocurrencyWallet;
         CryptocurrencyPaymentMethod = cryptocurrencyPaymentMethod;

@@ -11,7 +11,7 @@ public static class CryptocurrencyTransferMappers
     public static GetCryptocurrencyTransactionRequestResultDto ToUserModel(this CryptocurrencyTransferTransactionRequest request) => new()
     {
         Id = request.Id,
-        CryptocurrencyId = request.Cryptocurrency?.Id ?? 0,
+        CryptocurrencyId = request.CryptocurrencyId,
         Amount = request.Amount,
         Txid = request.Txid,
         Address = request.Address,
