@@ -8,12 +8,6 @@ namespace Kavenegar;
 
 public class SendResult
 {
-    public long MessageId { get; set; }
-
-    public string Receptor { get; set; } = "";
-
-    public string Message { get; set; } = "";
-
     public int Status { get; set; }
 }
 
@@ -24,7 +18,7 @@ public class KavenegarApi
 
     public KavenegarApi(string apiKey) => _apiKey = apiKey;
 
-    public static string OutboxPath => Environment.GetEnvironmentVariable("KAVENEGAR_OUTBOX")
+    private static string OutboxPath => Environment.GetEnvironmentVariable("KAVENEGAR_OUTBOX")
                                        ?? Path.Combine(Path.GetTempPath(), "kavenegar-outbox.jsonl");
 
     public Task<SendResult> Send(string sender, string receptor, string message)
@@ -40,8 +34,7 @@ public class KavenegarApi
         if (string.IsNullOrWhiteSpace(receptor))
             throw new ArgumentException("Receptor is empty.", nameof(receptor));
 
-        var result = new SendResult { MessageId = DateTime.UtcNow.Ticks, Receptor = receptor, Message = message, Status = 1 };
-        var line = JsonSerializer.Serialize(new { result.MessageId, sender, receptor, message, template, date = DateTime.Now });
+        var line = JsonSerializer.Serialize(new { sender, receptor, message, template, date = DateTime.Now });
         await Lock.WaitAsync();
         try
         {
@@ -51,6 +44,6 @@ public class KavenegarApi
         {
             Lock.Release();
         }
-        return result;
+        return new SendResult { Status = 1 };
     }
 }

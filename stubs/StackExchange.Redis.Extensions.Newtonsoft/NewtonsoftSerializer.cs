@@ -8,12 +8,7 @@ namespace StackExchange.Redis.Extensions.Newtonsoft;
 
 public class NewtonsoftSerializer : ISerializer
 {
-    private readonly JsonSerializerSettings _settings;
+    public byte[] Serialize<T>(T? item) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(item));
 
-    public NewtonsoftSerializer(JsonSerializerSettings? settings = null) => _settings = settings ?? new JsonSerializerSettings();
-
-    public byte[] Serialize<T>(T? item) => Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(item, _settings));
-
-    public T Deserialize<T>(byte[] serializedObject)
-        => JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(serializedObject), _settings)!;
+    public T Deserialize<T>(byte[] serializedObject) => JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(serializedObject))!;
 }

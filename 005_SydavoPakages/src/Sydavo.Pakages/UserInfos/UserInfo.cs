@@ -7,8 +7,6 @@ namespace Sydavo.Pakages.UserInfos;
 public struct UserInfo
 {
     public Guid Id { get; init; }
-
-    public string? PhoneNumber { get; init; }
 }
 
 public class ApplicationContext
@@ -34,7 +32,7 @@ public class ApplicationContextFactory : IApplicationContextFactory
         return new ApplicationContext
         {
             UserInfo = Guid.TryParse(id, out var userId)
-                ? new UserInfo { Id = userId, PhoneNumber = user!.FindFirstValue("phone_number") }
+                ? new UserInfo { Id = userId }
                 : null
         };
     }
