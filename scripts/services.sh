@@ -8,7 +8,7 @@ if ! command -v redis-server >/dev/null || ! command -v pg_ctlcluster >/dev/null
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends postgresql redis-server >/dev/null
 fi
 
-redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --daemonize yes >/dev/null
+redis-cli -h 127.0.0.1 ping >/dev/null 2>&1 || redis-server --bind 127.0.0.1 --port 6379 --dir /tmp --daemonize yes >/dev/null
 
 read -r version cluster _ < <(pg_lsclusters --no-header)
 pg_ctlcluster "$version" "$cluster" start 2>/dev/null || true
