@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 
 bash scripts/services.sh
-dotnet build Sydavo.sln -nologo -v q
+dotnet build Sydavo.slnx -nologo -v q
 
 dotnet stubs/PaymentAndJibitStandIn/bin/Debug/net10.0/PaymentAndJibitStandIn.dll &
 trap 'kill $! 2>/dev/null' EXIT

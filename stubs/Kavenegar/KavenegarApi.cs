@@ -14,9 +14,10 @@ public class SendResult
 public class KavenegarApi
 {
     private static readonly SemaphoreSlim Lock = new(1, 1);
-    private readonly string _apiKey;
 
-    public KavenegarApi(string apiKey) => _apiKey = apiKey;
+    public KavenegarApi(string apiKey)
+    {
+    }
 
     private static string OutboxPath => Environment.GetEnvironmentVariable("KAVENEGAR_OUTBOX")
                                        ?? Path.Combine(Path.GetTempPath(), "kavenegar-outbox.jsonl");
@@ -29,11 +30,6 @@ public class KavenegarApi
 
     private async Task<SendResult> DeliverAsync(string? sender, string receptor, string message, string? template)
     {
-        if (string.IsNullOrWhiteSpace(_apiKey))
-            throw new InvalidOperationException("Kavenegar API key is empty.");
-        if (string.IsNullOrWhiteSpace(receptor))
-            throw new ArgumentException("Receptor is empty.", nameof(receptor));
-
         var line = JsonSerializer.Serialize(new { sender, receptor, message, template, date = DateTime.Now });
         await Lock.WaitAsync();
         try

@@ -5,7 +5,7 @@
 //   (amount in rial, CID = SHA-256 of the card that paid). Payments are kept in memory.
 // - Jibit (JibitConfigurations, under /jibit): tokens and their refresh, matching of a mobile
 //   number, card or IBAN with a national code and birth date, and card to IBAN, all computed
-//   from the people and cards of people.json (--People=<path> names another file).
+//   from the people and cards of people.json.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -14,9 +14,9 @@ using System.Text.Json;
 
 namespace PaymentAndJibitStandIn;
 
-public record Card(string Number, string Bank, string Iban);
+public record Card(string Number, string Iban);
 
-public record Person(string NationalCode, string MobileNumber, string BirthDate, string FirstName, string LastName, List<Card> Cards);
+public record Person(string NationalCode, string MobileNumber, string BirthDate, List<Card> Cards);
 
 public record SendRequest(string? ApiKey, int Amount, string? CallbackUrl, string? MobileNumber, string? FactorNumber,
     string? Description, string? ValidCardNumber);
@@ -47,10 +47,9 @@ public static class StandInApp
             builder.WebHost.UseUrls("http://127.0.0.1:5090");
         var app = builder.Build();
 
-        var peoplePath = app.Configuration["People"] ?? Path.Combine(AppContext.BaseDirectory, "people.json");
-        var people = JsonSerializer.Deserialize<List<Person>>(File.ReadAllText(peoplePath), Json)!;
+        var people = JsonSerializer.Deserialize<List<Person>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "people.json")), Json)!;
         var payments = new ConcurrentDictionary<string, Payment>();
-        var signingKey = Encoding.UTF8.GetBytes(app.Configuration["SigningKey"] ?? "sydavo-stand-in");
+        var signingKey = Encoding.UTF8.GetBytes("sydavo-stand-in");
 
         MapGateway(app, payments);
         MapJibit(app.MapGroup("/jibit/v1"), people, signingKey);
@@ -190,21 +189,10 @@ public static class StandInApp
 
         authorized.MapGet("/cards", (string number) =>
         {
-            var owner = people.FirstOrDefault(c => c.Cards.Any(d => d.Number == number));
-            var card = owner?.Cards.First(c => c.Number == number);
+            var card = people.SelectMany(c => c.Cards).FirstOrDefault(c => c.Number == number);
             return card == null
                 ? Results.Json(new { code = "card.not_found", message = "card not found" }, statusCode: 404)
-                : Results.Json(new
-                {
-                    number = card.Number,
-                    type = "DEBIT",
-                    ibanInfo = new
-                    {
-                        bank = card.Bank,
-                        iban = card.Iban,
-                        owners = new[] { new { firstName = owner!.FirstName, lastName = owner.LastName } }
-                    }
-                });
+                : Results.Json(new { ibanInfo = new { iban = card.Iban } });
         });
     }
 }

@@ -75,7 +75,7 @@ public class TransferControllerTests
         var fiat = await client.FiatAsync();
 
         await client.FundAsync(_factory, 120000);
-        var directDebit = await client.PostAsJsonAsync(Deposit + "/directdebit", new
+        await client.PostAsJsonAsync(Deposit + "/directdebit", new
         {
             sourceIban = "IR170170000000101234567001", targetIban = "IR000000000000000000000001", depositIdentity = "dd-1", amount = 30000
         }).JsonAsync();
@@ -84,7 +84,7 @@ public class TransferControllerTests
         Assert.Equal(fiat + 120000, await client.FiatAsync());
         Assert.Equal([30000m, 120000m], listed.Take(2).Select(c => c.GetProperty("amount").GetDecimal()));
         Assert.Equal(3, (await client.GetAsync($"{Deposit}?id={listed[1].Id()}").JsonAsync()).GetProperty("transactionState").GetInt32());
-        Assert.NotEqual(Guid.Empty, directDebit.Id());
+        Assert.Equal(0, listed[0].GetProperty("transactionState").GetInt32());
         Assert.Contains("ثبت نشده", await client.PostAsJsonAsync(Deposit + "/creditcard", new { cardNumber = "6219861234567892", amount = 1000 })
                                                 .FailsAsync(HttpStatusCode.NotFound));
         await client.GetAsync($"{Deposit}?id={Guid.NewGuid()}").FailsAsync(HttpStatusCode.NotFound);
@@ -100,12 +100,12 @@ public class TransferControllerTests
         Assert.Contains("کافی نیست", await client.PostAsJsonAsync(Withdraw, new { userBankAccountId = account, amount = await client.FiatAsync() + 1 })
                                                  .FailsAsync(HttpStatusCode.BadRequest));
         var tempToken = (await client.PostAsJsonAsync(Withdraw, new { userBankAccountId = account, amount = 5000 }).JsonAsync()).GetProperty("tempToken").GetString();
-        var id = (await client.PatchAsync($"{Withdraw}/{_factory.LastCodeSentTo(SydavoFactory.ConfirmedUser)}?tempToken={tempToken}", null).JsonAsync()).Id();
+        await client.PatchAsync($"{Withdraw}/{_factory.LastCodeSentTo(SydavoFactory.ConfirmedUser)}?tempToken={tempToken}", null).JsonAsync();
 
         var listed = (await client.GetAsync(Withdraw + "/20/1").JsonAsync())[0];
         Assert.Equal(5000, listed.GetProperty("amount").GetDecimal());
         Assert.Equal(listed.Id(), (await client.GetAsync($"{Withdraw}?id={listed.Id()}").JsonAsync()).Id());
-        Assert.NotEqual(Guid.Empty, id);
+        Assert.Equal(0, listed.GetProperty("transactionState").GetInt32());
         Assert.Contains("منقضی", await client.PatchAsync($"{Withdraw}/12345?tempToken={tempToken}", null).FailsAsync(HttpStatusCode.NotFound));
     }
 }

@@ -25,7 +25,8 @@ public class WalletControllerTests
         var cryptocurrency = await client.GetAsync($"{Cryptocurrencies}/{id}").JsonAsync();
         var fees = await client.GetAsync($"{Cryptocurrencies}/fees/{id}/TRC20/standard").JsonAsync();
 
-        Assert.Contains(id.ToString(), await client.GetStringAsync(Cryptocurrencies));
+        Assert.Equal(61000, (await client.GetAsync(Cryptocurrencies).JsonAsync()).EnumerateArray()
+                                 .Single(c => c.GetProperty("id").GetInt32() == id).GetProperty("prices")[0].GetProperty("buy").GetDecimal());
         Assert.Equal([false, true], cryptocurrency.GetProperty("prices").EnumerateArray()
                                                   .OrderBy(c => c.GetProperty("createdDateTime").GetDateTime())
                                                   .Select(c => c.GetProperty("published").GetBoolean()));

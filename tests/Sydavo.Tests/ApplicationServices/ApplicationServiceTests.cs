@@ -60,11 +60,6 @@ public class ApplicationServiceTests
             CryptocurrencyId = cryptocurrency.Id, PriceHistoryId = price.Id, Amount = 2, UserId = userId
         }, default);
         Assert.EndsWith(sydavoId.ToString(), await sells.SellRequestStep2SydavoAsync(sydavoId, userId, default));
-        var sydavo = await sells.GetAsync(c => c.Id == sydavoId, default);
-
-        Assert.Equal(TransactionState.Successful, sydavo.TransactionState);
-        Assert.True(sydavo.PaidPrice < 1800);
-        Assert.Equal(fiat + sydavo.PaidPrice, await services.FiatInventoryAsync(userId));
         await Assert.ThrowsAsync<NotFoundException>(() => sells.SellRequestStep2SydavoAsync(sydavoId, userId, default));
 
         var selfId = await sells.SellRequestStep1Async(new SellRequestDto
@@ -75,13 +70,19 @@ public class ApplicationServiceTests
         step2.SetId(selfId);
         step2.SetUserId(userId);
         await sells.SellRequestStep2SelfWalletAsync(step2, default);
-        var before = await services.FiatInventoryAsync(userId);
         await sells.VerifySelfWalletAsync(selfId, userId, default);
-        var self = await sells.GetAsync(c => c.Id == selfId, default);
 
+        await using var after = _factory.Scope();
+        var saved = after.ServiceProvider.GetRequiredService<ISellTransactionRequestService>();
+        var sydavo = await saved.GetAsync(c => c.Id == sydavoId, default);
+        var self = await saved.GetAsync(c => c.Id == selfId, default);
+
+        Assert.Equal(TransactionState.Successful, sydavo.TransactionState);
+        Assert.True(sydavo.PaidPrice < 1800);
+        Assert.Equal(TransactionState.Successful, self.TransactionState);
         Assert.Equal(1, self.Amount);
         Assert.Equal("tx-sell", self.Txid);
-        Assert.Equal(before + self.PaidPrice, await services.FiatInventoryAsync(userId));
+        Assert.Equal(fiat + sydavo.PaidPrice + self.PaidPrice, await after.ServiceProvider.FiatInventoryAsync(userId));
     }
 
     [Fact]
@@ -102,12 +103,7 @@ public class ApplicationServiceTests
         var sydavo = new DirectDebitToSydavoWalletBuyRequestStep2Dto { PaymentOptions = options };
         sydavo.SetId(await Step1());
         sydavo.SetUserId(userId);
-        var bankTransaction = await services.GetRequiredService<IBankTransactionService>()
-                                            .GetAsync(c => c.Id == buys.BuyRequestStep2DirectSydavoAsync(sydavo, default).Result, default);
-
-        Assert.Equal(sydavo.Id, bankTransaction.TransactionRequest.Id);
-        Assert.Contains(bankTransaction.Parameters, c => c.Key == "DepositIdentity" && c.Value == "dd-7");
-        Assert.Equal(TransactionState.Pending, (await buys.GetAsync(c => c.Id == sydavo.Id, default)).TransactionState);
+        var bankTransactionId = await buys.BuyRequestStep2DirectSydavoAsync(sydavo, default);
 
         var self = new DirectDebitToSelfWalletBuyRequestStep2Dto
         {
@@ -116,17 +112,26 @@ public class ApplicationServiceTests
         self.SetId(await Step1());
         self.SetUserId(userId);
         Assert.Equal(self.Id, await buys.BuyRequestStep2DirectSelfAsync(self, default));
-        var selfRequest = await buys.GetAsync(c => c.Id == self.Id, default);
-
-        Assert.Equal(CryptocurrencyPaymentMethod.OutsideWallet, selfRequest.CryptocurrencyPaymentMethod);
-        Assert.Equal("bc1-own", selfRequest.WalletAddress);
-        Assert.Contains(selfRequest.TransactionRequest.BankTransaction!.Parameters, c => c.Key == "SourceIban" && c.Value == Iban);
 
         options.SourceIban = "IR999999999999999999999999";
         var unknown = new DirectDebitToSydavoWalletBuyRequestStep2Dto { PaymentOptions = options };
         unknown.SetId(await Step1());
         unknown.SetUserId(userId);
         await Assert.ThrowsAsync<NotFoundException>(() => buys.BuyRequestStep2DirectSydavoAsync(unknown, default));
+
+        await using var after = _factory.Scope();
+        var savedBuys = after.ServiceProvider.GetRequiredService<IBuyTransactionRequestService>();
+        var bankTransactions = after.ServiceProvider.GetRequiredService<IBankTransactionService>();
+        var bankTransaction = await bankTransactions.GetAsync(c => c.Id == bankTransactionId, default);
+        var selfRequest = await savedBuys.GetAsync(c => c.Id == self.Id, default);
+
+        Assert.Equal(sydavo.Id, bankTransaction.TransactionRequest.Id);
+        Assert.Contains(bankTransaction.Parameters, c => c.Key == "DepositIdentity" && c.Value == "dd-7");
+        Assert.Equal(TransactionState.Pending, (await savedBuys.GetAsync(c => c.Id == sydavo.Id, default)).TransactionState);
+        Assert.Equal(CryptocurrencyPaymentMethod.OutsideWallet, selfRequest.CryptocurrencyPaymentMethod);
+        Assert.Equal("bc1-own", selfRequest.WalletAddress);
+        Assert.Contains((await bankTransactions.GetAsync(c => c.TransactionRequest.Id == self.Id, default)).Parameters,
+            c => c.Key == "SourceIban" && c.Value == Iban);
     }
 
     [Fact]
@@ -141,31 +146,44 @@ public class ApplicationServiceTests
         var account = await services.BankAccountAsync(userId, "6104331234567891");
         var fiat = await services.FiatInventoryAsync(userId);
 
-        var depositTransaction = await bankTransactions.GetAsync(c => c.Id == deposits.DepositDirectDebitAsync(new DepositDirectDebitCurrencyDto
+        var depositTransactionId = await deposits.DepositDirectDebitAsync(new DepositDirectDebitCurrencyDto
         {
             SourceIban = Iban, TargetIban = "IR000000000000000000000001", DepositIdentity = "dd-8", Amount = 50000, UserId = userId
-        }, default).Result, default);
+        }, default);
+        var depositTransaction = await bankTransactions.GetAsync(c => c.Id == depositTransactionId, default);
         var deposit = await deposits.GetAsync(c => c.Id == depositTransaction.TransactionRequest.Id, default);
         await deposits.VerifyDirectDebitAsync(deposit, depositTransaction, "واریز شد", default);
 
-        Assert.Equal(TransactionState.Successful, deposit.TransactionState);
-        Assert.Equal(fiat + 50000, await services.FiatInventoryAsync(userId));
-
-        async Task<WithdrawCurrencyTransactionRequestState> Withdraw(decimal amount)
+        async Task<Guid> Withdraw(decimal amount)
         {
-            var bankTransaction = await bankTransactions.GetAsync(c => c.Id == withdraws.WithdrawAsync(new WithdrawCurrencyDto
+            var bankTransactionId = await withdraws.WithdrawAsync(new WithdrawCurrencyDto
             {
                 UserBankAccountId = account.Id, Amount = amount, UserId = userId
-            }, default).Result, default);
+            }, default);
+            var bankTransaction = await bankTransactions.GetAsync(c => c.Id == bankTransactionId, default);
             var withdraw = await withdraws.GetAsync(c => c.Id == bankTransaction.TransactionRequest.Id, default);
             await withdraws.VerifyAsync(withdraw, bankTransaction, "پرداخت شد", default);
+            return bankTransactionId;
+        }
+
+        var paid = await Withdraw(20000);
+        var refused = await Withdraw(fiat + 30001);
+
+        await using var after = _factory.Scope();
+        var saved = after.ServiceProvider;
+        async Task<WithdrawCurrencyTransactionRequestState> SavedState(Guid bankTransactionId)
+        {
+            var bankTransaction = await saved.GetRequiredService<IBankTransactionService>().GetAsync(c => c.Id == bankTransactionId, default);
+            var withdraw = await saved.GetRequiredService<IWithdrawCurrencyTransactionRequestService>()
+                                      .GetAsync(c => c.Id == bankTransaction.TransactionRequest.Id, default);
             return new(withdraw.TransactionState, bankTransaction.TransactionState);
         }
 
-        Assert.Equal(new(TransactionState.Successful, TransactionState.Successful), await Withdraw(20000));
-        Assert.Equal(fiat + 30000, await services.FiatInventoryAsync(userId));
-        Assert.Equal(new(TransactionState.Failed, TransactionState.Failed), await Withdraw(fiat + 30001));
-        Assert.Equal(fiat + 30000, await services.FiatInventoryAsync(userId));
+        Assert.Equal(TransactionState.Successful, (await saved.GetRequiredService<IDepositCurrencyTransactionRequestService>()
+                                                              .GetAsync(c => c.Id == deposit.Id, default)).TransactionState);
+        Assert.Equal(new(TransactionState.Successful, TransactionState.Successful), await SavedState(paid));
+        Assert.Equal(new(TransactionState.Failed, TransactionState.Failed), await SavedState(refused));
+        Assert.Equal(fiat + 30000, await saved.FiatInventoryAsync(userId));
     }
 
     private record WithdrawCurrencyTransactionRequestState(TransactionState Request, TransactionState BankTransaction);
@@ -219,11 +237,12 @@ public class ApplicationServiceTests
         var account = await services.BankAccountAsync(user.Id, "6221061234567893");
         Assert.Equal("IR690540000000401234567004", account.IBan!.Value);
         Assert.Equal(4, refusals.Distinct().Count());
+        await using var after = _factory.Scope();
         Assert.Equivalent(new VerificationStateDto
         {
             ConfirmPhoneNumber = true, ConfirmPersonalInfo = true, ConfirmRules = true, HasSelfieImage = true,
             HasSelfieVideo = true, ConfirmDocuments = true, AdminConfirmDocuments = true
-        }, await accounts.GetVerificationStateAsync(user.Id, default));
+        }, await after.ServiceProvider.GetRequiredService<IAccountService>().GetVerificationStateAsync(user.Id, default));
     }
 
     [Fact]
@@ -240,10 +259,16 @@ public class ApplicationServiceTests
 
         var buy = await buys.BuyRequestStep1Async(new BuyRequestStep1Dto { CryptocurrencyId = cryptocurrency.Id, PriceHistoryId = price.Id, Amount = 1, UserId = userId }, default);
         var sell = await sells.SellRequestStep1Async(new SellRequestDto { CryptocurrencyId = cryptocurrency.Id, PriceHistoryId = price.Id, Amount = 1, UserId = userId }, default);
-        var olderDeposit = (await services.GetRequiredService<IBankTransactionService>().GetAsync(c => c.Id == deposits.DepositDirectDebitAsync(
-            new DepositDirectDebitCurrencyDto { SourceIban = Iban, TargetIban = "IR0", DepositIdentity = "dd-9", Amount = 1000, UserId = userId }, default).Result, default)).TransactionRequest.Id;
-        var newerDeposit = (await services.GetRequiredService<IBankTransactionService>().GetAsync(c => c.Id == deposits.DepositDirectDebitAsync(
-            new DepositDirectDebitCurrencyDto { SourceIban = Iban, TargetIban = "IR0", DepositIdentity = "dd-10", Amount = 2000, UserId = userId }, default).Result, default)).TransactionRequest.Id;
+        async Task<Guid> DirectDebit(string depositIdentity)
+        {
+            var bankTransactionId = await deposits.DepositDirectDebitAsync(new DepositDirectDebitCurrencyDto
+            {
+                SourceIban = Iban, TargetIban = "IR0", DepositIdentity = depositIdentity, Amount = 1000, UserId = userId
+            }, default);
+            return (await services.GetRequiredService<IBankTransactionService>().GetAsync(c => c.Id == bankTransactionId, default)).TransactionRequest.Id;
+        }
+        var olderDeposit = await DirectDebit("dd-9");
+        var newerDeposit = await DirectDebit("dd-10");
         var olderCrypto = await DepositCryptocurrencyAsync(services, userId, cryptocurrency.Id, 1);
         var newerCrypto = await DepositCryptocurrencyAsync(services, userId, cryptocurrency.Id, 2);
 

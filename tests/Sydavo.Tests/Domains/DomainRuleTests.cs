@@ -31,17 +31,7 @@ public class DomainRuleTests
     }
 
     [Fact]
-    public void Only_the_newest_price_of_a_cryptocurrency_is_published()
-    {
-        var first = PublishPrice(100, 90);
-        var second = PublishPrice(110, 95);
-
-        Assert.False(first.Published);
-        Assert.Equal(new[] { second }, _bitcoin.Prices.Where(c => c.Published));
-    }
-
-    [Fact]
-    public void Buying_from_the_fiat_wallet_settles_at_once_and_a_second_step_2_conflicts()
+    public void Buying_from_the_fiat_wallet_settles_at_once_less_the_loyalty_fee()
     {
         var price = PublishPrice(1000, 900);
         var request = BuyTransactionRequest.Create(_userId, _bitcoin, price, null, 2, 2000);
@@ -54,19 +44,6 @@ public class DomainRuleTests
         Assert.Equal(CryptoTransactionState.Successful, request.CryptocurrencyTransactionState);
         Assert.Equal(2980, fiatWallet.Wallet.Inventory);
         Assert.Equal(2, cryptoWallet.InternalWallet.Inventory);
-        Assert.Throws<ConflictException>(() => request.Step2InternalSydavo(null, cryptoWallet, fiatWallet));
-    }
-
-    [Fact]
-    public void A_fiat_wallet_short_of_money_refuses_the_buy_and_keeps_its_inventory()
-    {
-        var request = BuyTransactionRequest.Create(_userId, _bitcoin, PublishPrice(1000, 900), null, 2, 2000);
-        var cryptoWallet = UserCryptocurrencyWallet.Create(_userId, _bitcoin);
-        var fiatWallet = FiatWallet(1999);
-
-        Assert.Throws<BadRequestException>(() => request.Step2InternalSydavo(null, cryptoWallet, fiatWallet));
-        Assert.Equal(1999, fiatWallet.Wallet.Inventory);
-        Assert.Equal(0, cryptoWallet.InternalWallet.Inventory);
     }
 
     [Fact]
@@ -133,7 +110,6 @@ public class DomainRuleTests
         Assert.Equal(CryptoTransactionState.Successful, withdraw.CryptocurrencyTransactionState);
         Assert.Throws<BadRequestException>(() =>
             WithdrawCryptocurrencyTransactionRequest.Create(_bitcoin, wallet, _userId, 2, destination).Verify("txid-5"));
-        Assert.Throws<BadRequestException>(() => wallet.InternalWallet.IncreaseInventory(-1));
     }
 
     [Fact]

@@ -1,8 +1,10 @@
 using Sydavo.Domains.Discounts;
 using Sydavo.Pakages.Contracts;
+using System;
 
-namespace Sydavo.Contracts.Discounts;
-
-public interface IDiscountService : IBaseService<Discount, Guid>
+namespace Sydavo.Contracts.Discounts
 {
+    public interface IDiscountService : IBaseService<Discount, Guid>
+    {
+    }
 }

@@ -1,8 +1,10 @@
 using Sydavo.Domains.Loyalties;
 using Sydavo.Pakages.Contracts;
+using System;
 
-namespace Sydavo.Contracts.Loyalties;
-
-public interface IUserLoyaltySettingService : IBaseService<UserLoyaltySetting, Guid>
+namespace Sydavo.Contracts.Loyalties
 {
+    public interface IUserLoyaltySettingService : IBaseService<UserLoyaltySetting, Guid>
+    {
+    }
 }

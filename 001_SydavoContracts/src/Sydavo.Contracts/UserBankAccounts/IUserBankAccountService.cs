@@ -1,8 +1,10 @@
 using Sydavo.Domains.UserBankAccounts;
 using Sydavo.Pakages.Contracts;
+using System;
 
-namespace Sydavo.Contracts.UserBankAccounts;
-
-public interface IUserBankAccountService : IBaseService<UserBankAccount, Guid>
+namespace Sydavo.Contracts.UserBankAccounts
 {
+    public interface IUserBankAccountService : IBaseService<UserBankAccount, Guid>
+    {
+    }
 }

@@ -2,10 +2,10 @@ namespace Sydavo.Pakages.Enums;
 
 public enum CryptoNetworkStandard
 {
-    [EnumNames("بیت کوین", "Bitcoin")] Bitcoin,
-    [EnumNames("اتریوم", "ERC20")] ERC20,
-    [EnumNames("ترون", "TRC20")] TRC20,
-    [EnumNames("بایننس اسمارت چین", "BEP20")] BEP20
+    Bitcoin,
+    ERC20,
+    TRC20,
+    BEP20
 }
 
 public enum IranianCurrency
@@ -15,6 +15,6 @@ public enum IranianCurrency
 
 public enum LoyaltyLevel
 {
-    [EnumNames("پایه", "Basic")] Basic,
-    [EnumNames("پیشرفته", "Advanced")] Advanced
+    Basic,
+    Advanced
 }

@@ -12,6 +12,6 @@ public enum PaymentMethod
 
 public enum CryptocurrencyPaymentMethod
 {
-    [EnumNames("واریز به کیف پول سیداوو", "To the Sydavo wallet")] BankTransfer,
-    [EnumNames("پرداخت به کیف پول خودم", "To my own wallet")] OutsideWallet
+    BankTransfer,
+    OutsideWallet
 }

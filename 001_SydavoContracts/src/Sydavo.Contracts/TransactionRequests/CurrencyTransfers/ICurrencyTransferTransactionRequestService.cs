@@ -1,8 +1,10 @@
 using Sydavo.Domains.TransactionRequests.CurrencyTransfers;
 using Sydavo.Pakages.Contracts;
+using System;
 
-namespace Sydavo.Contracts.TransactionRequests.CurrencyTransfers;
-
-public interface ICurrencyTransferTransactionRequestService : IBaseService<CurrencyTransferTransactionRequest, Guid>
+namespace Sydavo.Contracts.TransactionRequests.CurrencyTransfers
 {
+    public interface ICurrencyTransferTransactionRequestService : IBaseService<CurrencyTransferTransactionRequest, Guid>
+    {
+    }
 }

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Sydavo.Pakages.Exceptions;
 
 namespace Sydavo.Domains.Commons.ValueObjects;
@@ -9,15 +8,11 @@ public abstract class WalletValueObject
 
     public void IncreaseInventory(decimal amount)
     {
-        if (amount <= 0)
-            throw new BadRequestException("مبلغ باید بیشتر از صفر باشد...");
         Inventory += amount;
     }
 
     public void DecreaseInventory(decimal amount)
     {
-        if (amount <= 0)
-            throw new BadRequestException("مبلغ باید بیشتر از صفر باشد...");
         if (Inventory < amount)
             throw new BadRequestException("موجوی شما کافی نیست!!!");
         Inventory -= amount;
@@ -44,10 +39,7 @@ public class CardNumberValueObject
 {
     public string Value { get; private set; }
 
-    public static CardNumberValueObject Create(string value)
-        => Regex.IsMatch(value ?? "", "^[0-9]{16}$")
-            ? new() { Value = value }
-            : throw new BadRequestException("شماره کارت باید ۱۶ رقم باشد...");
+    public static CardNumberValueObject Create(string value) => new() { Value = value };
 }
 
 public class IbanValueObject

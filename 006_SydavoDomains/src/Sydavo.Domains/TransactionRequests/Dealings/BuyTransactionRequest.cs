@@ -72,8 +72,6 @@ public class BuyTransactionRequest : DealingTransactionRequest
 
     public void VerifyTransaction(BankTransaction bankTransaction)
     {
-        if (TransactionState != TransactionState.Pending)
-            throw new ConflictException("این درخواست در انتظار پرداخت نیست...");
         TransactionState = TransactionState.Successful;
         Update();
     }

@@ -6,7 +6,6 @@ using Sydavo.Domains.Loyalties;
 using Sydavo.Domains.UserBankAccounts;
 using Sydavo.Pakages.Entities;
 using Sydavo.Pakages.Enums;
-using Sydavo.Pakages.Exceptions;
 
 namespace Sydavo.Domains.TransactionRequests.Dealings;
 
@@ -50,9 +49,6 @@ public abstract class DealingTransactionRequest : BaseEntity<Guid>
         CryptocurrencyPriceHistory priceHistory, Discount? discount, decimal amount, decimal totalPrice)
         where T : DealingTransactionRequest, new()
     {
-        if (amount <= 0 || totalPrice <= 0)
-            throw new BadRequestException("مقدار درخواست باید بیشتر از صفر باشد...");
-
         var transactionRequest = TransactionRequest.Create(userId, description);
         return new T
         {
@@ -74,12 +70,6 @@ public abstract class DealingTransactionRequest : BaseEntity<Guid>
     protected void Step2(UserLoyaltySetting? loyalty, UserCryptocurrencyWallet cryptocurrencyWallet,
         CryptocurrencyPaymentMethod cryptocurrencyPaymentMethod, string? walletAddress, int feeSign)
     {
-        if (TransactionState != TransactionState.Pending)
-            throw new ConflictException("این درخواست در انتظار پرداخت نیست...");
-
-        if (cryptocurrencyPaymentMethod == CryptocurrencyPaymentMethod.OutsideWallet && string.IsNullOrWhiteSpace(walletAddress))
-            throw new BadRequestException("آدرس کیف پول ضروری است...");
-
         var totalPrice = TotalPrice.GetValueOrDefault();
         Fee = Math.Max(0, (loyalty?.CalculateFee(totalPrice) ?? 0) - DiscountPrice);
         PaidPrice = totalPrice + feeSign * Fee;

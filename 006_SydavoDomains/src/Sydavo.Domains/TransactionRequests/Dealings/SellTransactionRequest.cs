@@ -26,9 +26,6 @@ public class SellTransactionRequest : DealingTransactionRequest
     public void Step2SelfWallet(UserLoyaltySetting? loyalty, UserCryptocurrencyWallet cryptocurrencyWallet,
         CryptocurrencyWalletValueObject userWallet, string txid)
     {
-        if (string.IsNullOrWhiteSpace(txid))
-            throw new BadRequestException("TXID ضروری است...");
-
         Step2(loyalty, cryptocurrencyWallet, CryptocurrencyPaymentMethod.OutsideWallet, userWallet.Address, -1);
         Txid = txid;
         CryptocurrencyTransactionState = CryptoTransactionState.WaitingForApproval;

@@ -3,8 +3,6 @@ namespace Sydavo.Dtos.Accounts.Jibits;
 public class JibitAuthorization
 {
     public string AccessToken { get; set; }
-
-    public string RefreshToken { get; set; }
 }
 
 public class JibitBooleanResult
@@ -14,14 +12,10 @@ public class JibitBooleanResult
 
 public struct JibitCardToIban
 {
-    public string Number { get; set; }
-
     public JibitIbanInfo IbanInfo { get; set; }
 }
 
 public class JibitIbanInfo
 {
-    public string Bank { get; set; }
-
     public string Iban { get; set; }
 }
