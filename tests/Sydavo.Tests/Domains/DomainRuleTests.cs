@@ -26,7 +26,7 @@ public class DomainRuleTests
     private static UserFiatWallet FiatWallet(decimal inventory)
     {
         var wallet = UserFiatWallet.Create(Guid.NewGuid());
-        if (inventory > 0) wallet.Wallet.IncreaseInventory(inventory);
+        wallet.Wallet.IncreaseInventory(inventory);
         return wallet;
     }
 
