@@ -18,7 +18,7 @@ public class ExternalServiceTests
     public ExternalServiceTests(SydavoFactory factory) => _factory = factory;
 
     [Fact]
-    public async Task An_error_answer_from_the_gateway_becomes_a_bad_request()
+    public async Task An_error_answer_from_the_gateway_becomes_a_bad_request_that_names_neither_card_nor_mobile()
     {
         await using var scope = _factory.Scope();
         var gateway = scope.ServiceProvider.GetRequiredService<IPaymentProvider>();
@@ -26,10 +26,12 @@ public class ExternalServiceTests
         var exception = await Assert.ThrowsAsync<BadRequestException>(() =>
             gateway.SendRequestAsync(10, SydavoFactory.ConfirmedUser, "factor-2", "test", Card, default));
         Assert.Contains("amount", exception.Message);
+        Assert.DoesNotContain(Card, exception.Message);
+        Assert.DoesNotContain(SydavoFactory.ConfirmedUser, exception.Message);
     }
 
     [Fact]
-    public async Task Jibit_takes_its_token_from_redis_and_refreshes_it_with_the_cached_refresh_token()
+    public async Task Jibit_keeps_its_token_in_redis_for_its_hours_and_refreshes_it_with_the_cached_refresh_token()
     {
         await using var scope = _factory.Scope();
         var jibit = scope.ServiceProvider.GetRequiredService<IInformationValidationProvider>();
@@ -38,6 +40,7 @@ public class ExternalServiceTests
         await cache.RemoveAllAsync([cacheKey, cacheKey + ".token"]);
 
         var token = await jibit.GetAuthorizationAsync(default);
+        Assert.InRange(await cache.Database.KeyTimeToLiveAsync(cacheKey + ".token") ?? default, TimeSpan.FromHours(24) - TimeSpan.FromMinutes(1), TimeSpan.FromHours(24));
         Assert.Equal(token, await jibit.GetAuthorizationAsync(default));
 
         await cache.RemoveAsync(cacheKey + ".token");

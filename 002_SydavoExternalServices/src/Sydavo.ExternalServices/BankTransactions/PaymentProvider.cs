@@ -71,11 +71,11 @@ public class PaymentProvider : IPaymentProvider
             }
             var badResaultString = await response.Content.ReadAsStringAsync(cancellationToken);
             var badResaultObject = JsonConvert.DeserializeObject<GetErrorResponse>(badResaultString);
-            _logger.LogError("{{factor:{Factor},mobile:{Mobile},card:{Card},status:{Status},Errors:[{Errors}]}}",
-            factorNumber,mobile,cardNumber, badResaultObject.Status, string.Join(',', badResaultObject.Errors));
+            _logger.LogError("{{factor:{Factor},status:{Status},Errors:[{Errors}]}}",
+            factorNumber, badResaultObject.Status, string.Join(',', badResaultObject.Errors));
 
 
-            throw new BadRequestException($"{{factor:{factorNumber},mobile:{mobile},card:{cardNumber},status:{badResaultObject.Status},Errors:[{string.Join(',', badResaultObject.Errors)}]}}");
+            throw new BadRequestException($"{{factor:{factorNumber},status:{badResaultObject.Status},Errors:[{string.Join(',', badResaultObject.Errors)}]}}");
 
         }
         catch (Exception e)

@@ -61,7 +61,7 @@ public class JibitValidationProvider:IInformationValidationProvider
         {
             var result = await response.Content.ReadAsStringAsync(cancellationToken);
             var auth = JsonConvert.DeserializeObject<JibitAuthorization>(result);
-            var expire = DateTime.Today.AddHours(_jibitConfigurations.ExpireTokenByHour ?? 24);
+            var expire = DateTime.Now.AddHours(_jibitConfigurations.ExpireTokenByHour ?? 24);
             await _cache.AddAsync(_jibitConfigurations.AuthCacheKey + ".token", auth.AccessToken, expire);
             await _cache.AddAsync(_jibitConfigurations.AuthCacheKey, result, expire);
             return auth.AccessToken;

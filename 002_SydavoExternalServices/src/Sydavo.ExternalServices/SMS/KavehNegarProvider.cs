@@ -28,7 +28,7 @@ public class KavehNegarProvider : ISMSProvider
         catch (Exception e)
         {
             _logger.LogError(e, e.Message);
-            return true;
+            return false;
         }
 
     }
