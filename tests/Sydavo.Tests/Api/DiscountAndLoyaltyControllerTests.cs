@@ -13,15 +13,17 @@ public class DiscountAndLoyaltyControllerTests
     public DiscountAndLoyaltyControllerTests(SydavoFactory factory) => _factory = factory;
 
     [Fact]
-    public async Task Discounts_are_typed_created_listed_validated_and_deleted()
+    public async Task Discounts_are_typed_listed_and_validated_and_only_an_admin_creates_and_deletes_them()
     {
         var client = await _factory.SignInAsync();
+        var admin = await _factory.SignInAsync(SydavoFactory.AdminUser);
         var code = "OFF" + Guid.NewGuid().ToString("N")[..6];
         var expired = "OLD" + Guid.NewGuid().ToString("N")[..6];
 
         var types = await client.GetAsync(Discounts + "/types").JsonAsync();
-        await client.PostAsJsonAsync(Discounts, new { title = "نوروز", code, model = 1, value = 10, maxUsageCount = 5, displayOrder = 2 }).JsonAsync();
-        await client.PostAsJsonAsync(Discounts, new { title = "پارسال", code = expired, value = 5000, displayOrder = 1, expireDateTime = DateTime.Now.AddDays(-1) }).JsonAsync();
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync(Discounts, new { title = "نوروز", code, value = 10 })).StatusCode);
+        await admin.PostAsJsonAsync(Discounts, new { title = "نوروز", code, model = 1, value = 10, maxUsageCount = 5, displayOrder = 2 }).JsonAsync();
+        await admin.PostAsJsonAsync(Discounts, new { title = "پارسال", code = expired, value = 5000, displayOrder = 1, expireDateTime = DateTime.Now.AddDays(-1) }).JsonAsync();
         var listed = (await client.GetAsync(Discounts).JsonAsync()).EnumerateArray().ToList();
         var id = listed.Single(c => c.GetProperty("code").GetString() == code).Id();
 
@@ -32,7 +34,8 @@ public class DiscountAndLoyaltyControllerTests
         Assert.Contains("منقضی", await client.PostAsync($"{Discounts}/validate/{expired}", null).FailsAsync(HttpStatusCode.BadRequest));
         Assert.Contains("کد تخفیف", await client.PostAsync($"{Discounts}/validate/NO-SUCH-CODE", null).FailsAsync(HttpStatusCode.NotFound));
 
-        Assert.True((await client.DeleteAsync($"{Discounts}/{id}").JsonAsync()).GetBoolean());
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.DeleteAsync($"{Discounts}/{id}")).StatusCode);
+        Assert.True((await admin.DeleteAsync($"{Discounts}/{id}").JsonAsync()).GetBoolean());
         Assert.DoesNotContain(code, await client.GetStringAsync(Discounts));
         await client.GetAsync($"{Discounts}/{Guid.NewGuid()}").FailsAsync(HttpStatusCode.NotFound);
     }

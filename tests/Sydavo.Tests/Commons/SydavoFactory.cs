@@ -27,6 +27,7 @@ public class SydavoCollection : ICollectionFixture<SydavoFactory>
 public class SydavoFactory : IAsyncLifetime
 {
     public const string Password = "Sydavo@1234";
+    public const string AdminUser = "09120000000";
     public const string ConfirmedUser = "09120000001";
     public const string UnconfirmedUser = "09120000002";
     private const string Connection = "Host=127.0.0.1;Port=5432;Database=sydavo_tests;Username=sydavo;Password=sydavo";

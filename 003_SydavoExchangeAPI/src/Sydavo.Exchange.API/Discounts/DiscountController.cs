@@ -109,6 +109,7 @@ namespace Sydavo.Exchange.API.Discounts
         }
 
         [HttpPost]
+        [Authorize(Roles = "Admin")]
         public async Task CreateAsync([FromBody] CreateDiscountDto discountModel, CancellationToken cancellationToken)
         {
             await _discountService.AddAsync(discountModel.ToEntity(), cancellationToken);
@@ -128,6 +129,7 @@ namespace Sydavo.Exchange.API.Discounts
         }
 
         [HttpDelete("{id}")]
+        [Authorize(Roles = "Admin")]
         public async Task<bool?> DeleteAsync(Guid id, CancellationToken cancellationToken)
         {
             var discount = await _discountService.GetAsync(d => d.Id == id, cancellationToken);

@@ -28,13 +28,15 @@ public class SeedUser
     public LoyaltyLevel LoyaltyLevel { get; set; }
 
     public decimal FeePercent { get; set; }
+
+    public List<string> Roles { get; set; } = new();
 }
 
 public static class SeedData
 {
     /// <summary>
     /// The schema, the banks with their card prefixes and the users of the "SeedUsers" settings,
-    /// each with a fiat wallet and a loyalty setting; what is there already stays.
+    /// each with its roles, a fiat wallet and a loyalty setting; what is there already stays.
     /// </summary>
     public static void EnsureSeedData(string connectionString)
     {
@@ -72,6 +74,7 @@ public static class SeedData
         }
 
         var userManager = scope.ServiceProvider.GetRequiredService<UserManager<SydavoUser>>();
+        var roleManager = scope.ServiceProvider.GetRequiredService<RoleManager<IdentityRole<Guid>>>();
         foreach (var seed in configuration.GetSection("SeedUsers").Get<List<SeedUser>>() ?? new())
         {
             if (userManager.FindByNameAsync(seed.PhoneNumber).GetAwaiter().GetResult() != null)
@@ -94,6 +97,13 @@ public static class SeedData
             var result = userManager.CreateAsync(user, seed.Password).GetAwaiter().GetResult();
             if (!result.Succeeded)
                 throw new InvalidOperationException(string.Join(" ", result.Errors.Select(c => c.Description)));
+
+            foreach (var role in seed.Roles)
+            {
+                if (!roleManager.RoleExistsAsync(role).GetAwaiter().GetResult())
+                    roleManager.CreateAsync(new IdentityRole<Guid>(role)).GetAwaiter().GetResult();
+                userManager.AddToRoleAsync(user, role).GetAwaiter().GetResult();
+            }
 
             context.Set<UserFiatWallet>().Add(UserFiatWallet.Create(user.Id));
             context.Set<UserLoyaltySetting>().Add(UserLoyaltySetting.Create(user.Id, seed.LoyaltyLevel, seed.FeePercent));

@@ -71,6 +71,7 @@ public class DepositCryptocurrencyTransactionRequestController : SydavoBaseContr
     }
 
     [HttpPatch("verify/{id}")]
+    [Authorize(Roles = "Admin")]
     public async Task VerifyAsync(Guid id, Guid userId, CancellationToken cancellationToken)
     {
         var x = await _depositTransactionRequestService.GetAsync(c =>

@@ -122,6 +122,7 @@ public class WithdrawCryptocurrencyTransactionRequestController :
         {
             await _cache.AddAsync($"crypto:withdraw:otp:{tempToken}", verification, TimeSpan.FromMinutes(5));
         }
+        else throw new BadRequestException("ارسال پیامک با خطا مواجه شد...");
 
         return new VerificationResponseDto { TempToken = tempToken };
     }
@@ -160,6 +161,9 @@ public class WithdrawCryptocurrencyTransactionRequestController :
         var exited = await _cache.ExistsAsync($"crypto:withdraw:otp:{tempToken}");
         if (!exited) throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
         var verification = await _cache.GetAsync<VerificationDto<WithdrawCryptocurrencyDto>>($"crypto:withdraw:otp:{tempToken}");
+        // each code is tried three times at most
+        if (await _cache.Database.StringIncrementAsync($"crypto:withdraw:otp:attempts:{tempToken}") > 3) throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
+        await _cache.Database.KeyExpireAsync($"crypto:withdraw:otp:attempts:{tempToken}", TimeSpan.FromMinutes(5));
         if (verification.Code != code) throw new ForbiddenException("کد تایید اشتباه است!!!");
         await _cache.RemoveAsync($"crypto:withdraw:otp:{tempToken}");
         var result = await _withdrawRequestService.WithdrawAsync(verification.Data, cancellationToken);
@@ -168,6 +172,7 @@ public class WithdrawCryptocurrencyTransactionRequestController :
 
 
     [HttpPatch("verify/{id}/{txid}")]
+    [Authorize(Roles = "Admin")]
     public async Task VerifyAsync(
         Guid id,
         Guid userId,

@@ -144,6 +144,8 @@ namespace Sydavo.Exchange.API.TransactionRequests.CurrencyTransfers
                 await _cache.AddAsync("fiat:withdraw:otp:" + tempToken, verification, TimeSpan.FromMinutes(5));
 
             }
+            else
+                throw new BadRequestException("ارسال پیامک با خطا مواجه شد...");
 
             return new VerificationResponseDto() { TempToken = tempToken };
 
@@ -186,6 +188,11 @@ namespace Sydavo.Exchange.API.TransactionRequests.CurrencyTransfers
                 throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
 
             var verification = await _cache.GetAsync<VerificationDto<WithdrawCurrencyDto>>("fiat:withdraw:otp:" + tempToken);
+
+            //هر کد تایید تنها سه بار آزموده می‌شود
+            if (await _cache.Database.StringIncrementAsync("fiat:withdraw:otp:attempts:" + tempToken) > 3)
+                throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
+            await _cache.Database.KeyExpireAsync("fiat:withdraw:otp:attempts:" + tempToken, TimeSpan.FromMinutes(5));
 
             if (verification.Code != code)
                 throw new ForbiddenException("کد تایید اشتباه است!!!");
