@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Sydavo.Contracts.BankTransactions;
 using Sydavo.Tests.Commons;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Sydavo.Tests.Api;
 
@@ -51,6 +53,9 @@ public class BuyTransactionRequestControllerTests
             new { cardNumber = HttpExtensions.Card, cryptocurrencyPaymentMethodOptions = new { address = "T-own" } }).JsonAsync();
         await _factory.PayAsync(payment.GetProperty("url").GetString()!, HttpExtensions.Card);
         Assert.Equal(2, (await RequestAsync(client, id)).GetProperty("cryptocurrencyTransactionState").GetInt32());
+        await using (var scope = _factory.Scope())
+            Assert.Equal((await RequestAsync(client, id)).GetProperty("paidPrice").GetDecimal(), (await scope.ServiceProvider.GetRequiredService<IBankTransactionService>()
+                .GetAsync(c => c.TransactionRequest.Id == id, default)).Amount.Value);
         await client.PutAsJsonAsync($"{Buy}/verify/{id}/selfcryptowallet/{Guid.Empty}", new { txid = "tron-tx-1" }).JsonAsync();
 
         var request = await RequestAsync(client, id);
@@ -79,6 +84,8 @@ public class BuyTransactionRequestControllerTests
         var fiat = await client.FiatAsync();
         var toSydavo = await Step1Async(client, cryptocurrencyId, priceId);
         var toSelf = await Step1Async(client, cryptocurrencyId, priceId);
+        Assert.Contains("تراکنشی ثبت نشده", await unfunded.PutAsJsonAsync($"{Buy}/step2/{toSelf}/internalwallet/selfcryptowallet",
+            new { cryptocurrencyPaymentMethodOptions = new { address = "T-other" } }).FailsAsync(HttpStatusCode.NotFound));
         var sydavo = await client.PutAsync($"{Buy}/step2/{toSydavo}/internalwallet/digiexwallet", null);
         var self = await client.PutAsJsonAsync($"{Buy}/step2/{toSelf}/internalwallet/selfcryptowallet", new { cryptocurrencyPaymentMethodOptions = new { address = "T-own" } });
 

@@ -59,6 +59,7 @@ public class ApplicationServiceTests
         {
             CryptocurrencyId = cryptocurrency.Id, PriceHistoryId = price.Id, Amount = 2, UserId = userId
         }, default);
+        await Assert.ThrowsAsync<NotFoundException>(() => sells.SellRequestStep2SydavoAsync(sydavoId, Guid.NewGuid(), default));
         Assert.EndsWith(sydavoId.ToString(), await sells.SellRequestStep2SydavoAsync(sydavoId, userId, default));
         await Assert.ThrowsAsync<NotFoundException>(() => sells.SellRequestStep2SydavoAsync(sydavoId, userId, default));
 
@@ -110,6 +111,8 @@ public class ApplicationServiceTests
             PaymentOptions = options, CryptocurrencyPaymentMethodOptions = new CryptocurrencyPaymentMethodOptions { Address = "bc1-own" }
         };
         self.SetId(await Step1());
+        self.SetUserId(Guid.NewGuid());
+        await Assert.ThrowsAsync<NotFoundException>(() => buys.BuyRequestStep2DirectSelfAsync(self, default));
         self.SetUserId(userId);
         Assert.Equal(self.Id, await buys.BuyRequestStep2DirectSelfAsync(self, default));
 
@@ -202,7 +205,11 @@ public class ApplicationServiceTests
 
         var otp = await accounts.RequestOTPAsync(phone, default);
         Assert.InRange(await accounts.GetTTLOTPAsync(phone, default), 1, otp.TTL);
-        await Assert.ThrowsAsync<ForbiddenException>(() => accounts.ConfirmPhoneNumberOTP(otp.TempToken, "wrong", default));
+        for (var i = 0; i < 3; i++)
+            await Assert.ThrowsAsync<ForbiddenException>(() => accounts.ConfirmPhoneNumberOTP(otp.TempToken, "wrong", default));
+        await Assert.ThrowsAsync<NotFoundException>(() => accounts.ConfirmPhoneNumberOTP(otp.TempToken, _factory.LastCodeSentTo(phone), default));
+        await services.GetRequiredService<IRedisDatabase>().RemoveAsync("account:otp:phone:" + phone);
+        otp = await accounts.RequestOTPAsync(phone, default);
         var user = await accounts.ConfirmPhoneNumberOTP(otp.TempToken, _factory.LastCodeSentTo(phone), default);
 
         Assert.True(user.PhoneNumberConfirmed);
@@ -285,7 +292,7 @@ public class ApplicationServiceTests
     }
 
     [Fact]
-    public async Task A_card_deposit_paid_with_another_card_or_another_amount_is_a_contradiction()
+    public async Task A_card_deposit_paid_with_another_card_or_another_amount_is_a_contradiction_and_one_the_gateway_refuses_is_recorded()
     {
         await using var scope = _factory.Scope();
         var services = scope.ServiceProvider;
@@ -309,5 +316,13 @@ public class ApplicationServiceTests
         Assert.Equal(fiat, await after.ServiceProvider.FiatInventoryAsync(userId));
         Assert.Equal(["Amount-Contradiction"], bankTransactions.CheckContradiction(bankTransaction,
             new GetTransactionRequestDetailsResponseDto { Amount = 690000 }).Keys);
+
+        var refused = await Assert.ThrowsAsync<BadRequestException>(() => deposits.DepositCreditCardAsync(new DepositCreditCardCurrencyDto
+        {
+            CardNumber = "6104331234567891", Amount = 10, UserId = userId
+        }, default));
+        await using var afterRefusal = _factory.Scope();
+        Assert.Contains((await afterRefusal.ServiceProvider.GetRequiredService<IBankTransactionService>()
+                .GetAsync(c => c.UserId == userId && c.Amount.Value == 10, default)).Parameters, c => c.Key == "Errors" && c.Value == refused.Message);
     }
 }

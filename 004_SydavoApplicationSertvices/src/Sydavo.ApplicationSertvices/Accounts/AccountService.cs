@@ -83,7 +83,7 @@ public class AccountService : IAccountService
             throw new BadRequestException("کد تایید برای شما ارسال شده است، پس از پایان زمان آن دوباره تلاش کنید...");
 
         var isDeveloper = _settings.Developers.Any(c => c == phoneNumber);
-        var code = isDeveloper ? "11111" : RandomExtension.RandomString(5, true);
+        var code = isDeveloper ? _settings.DeveloperCode : RandomExtension.RandomString(5, true);
         if (!isDeveloper && !await _smsProvider.SendVerifySmsAsync(phoneNumber, code))
             throw new BadRequestException("ارسال پیامک با خطا مواجه شد...");
 
@@ -107,6 +107,9 @@ public class AccountService : IAccountService
     {
         var verification = await _cache.GetAsync<VerificationDto<string>>(OTPKey(tempToken))
                            ?? throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
+        if (await _cache.Database.StringIncrementAsync(OTPKey(tempToken) + ":attempts") > 3)
+            throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
+        await _cache.Database.KeyExpireAsync(OTPKey(tempToken) + ":attempts", OTPLifetime);
         if (verification.Code != confirmationCode)
             throw new ForbiddenException("کد تایید اشتباه است!!!");
 

@@ -10,6 +10,8 @@ public class AppSettings
 
     public List<string> Developers { get; set; } = new();
 
+    public string DeveloperCode { get; set; }
+
     public string OTPMessage { get; set; } = "{0}";
 
     public ApiConfiguration ApiConfiguration { get; set; } = new();

@@ -106,7 +106,7 @@ public class WithdrawCryptocurrencyTransactionRequestController :
 
         var test = _settings.Developers.Any(c => c == user.PhoneNumber);
 
-        var code = test ? "11111" : RandomExtension.RandomString(5, true);
+        var code = test ? _settings.DeveloperCode : RandomExtension.RandomString(5, true);
 
         VerificationDto<WithdrawCryptocurrencyDto> verification = new()
         {

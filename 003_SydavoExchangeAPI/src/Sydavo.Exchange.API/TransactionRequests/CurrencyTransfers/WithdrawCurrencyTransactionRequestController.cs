@@ -124,7 +124,7 @@ namespace Sydavo.Exchange.API.TransactionRequests.CurrencyTransfers
 
             var isDeveloper = _settings.Developers.Any(c => c == user.PhoneNumber);
 
-            var otpCode = isDeveloper ? "11111" : RandomExtension.RandomString(5, true);
+            var otpCode = isDeveloper ? _settings.DeveloperCode : RandomExtension.RandomString(5, true);
 
             var verification = new VerificationDto<WithdrawCurrencyDto>()
             {

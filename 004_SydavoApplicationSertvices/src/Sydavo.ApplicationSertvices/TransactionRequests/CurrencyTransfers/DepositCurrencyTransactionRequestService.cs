@@ -96,6 +96,7 @@ public class DepositCurrencyTransactionRequestService : BaseService<DepositCurre
         {
             bankTransaction.AddParameter("Errors", ex.Message);
             await _bankTransactions.AddAsync(bankTransaction, cancellationToken);
+            await _dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             await transaction.CommitAsync(cancellationToken);
 
             throw;

@@ -92,7 +92,7 @@ namespace Sydavo.ApplicationSertvices.TransactionRequests.Dealings
 
             var bankTransaction =
                 BankTransaction.CreateBuyRequestTransaction(buyRequest.TransactionRequest.UserId,
-                    buyRequest.TotalPrice ?? 0,
+                    buyRequest.PaidPrice ?? 0,
                     Pakages.Enums.PaymentMethod.Online, buyRequest.TransactionRequest, buyRequest.UserBankAccount);
 
             #endregion

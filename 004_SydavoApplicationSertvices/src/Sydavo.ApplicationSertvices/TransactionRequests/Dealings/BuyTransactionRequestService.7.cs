@@ -26,7 +26,7 @@ public partial class BuyTransactionRequestService
             .Include(c => c.PriceHistory)
             .Include(c => c.Cryptocurrency)
             .ThenInclude(c => c.Prices.Where(c => !c.IsDeleted && c.Published))
-            .FirstOrDefaultAsync(c => c.Id == model.Id && c.TransactionState == TransactionState.Pending &&
+            .FirstOrDefaultAsync(c => c.Id == model.Id && c.TransactionRequest.UserId == model.UserId && c.TransactionState == TransactionState.Pending &&
                                       !c.IsDeleted, cancellationToken);
 
         if (buyRequest is null)

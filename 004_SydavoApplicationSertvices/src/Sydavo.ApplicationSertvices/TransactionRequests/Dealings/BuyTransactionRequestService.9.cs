@@ -30,6 +30,7 @@ public partial class BuyTransactionRequestService : BaseService<BuyTransactionRe
             .Include(c => c.UserCryptocurrencyWallet)
             .Include(c => c.UserBankAccount)
             .FirstOrDefaultAsync(c => c.Id == model.Id
+                                      && c.TransactionRequest.UserId == model.UserId
                                       && c.TransactionState == TransactionState.Pending
                                       && !c.IsDeleted,
                 cancellationToken);
