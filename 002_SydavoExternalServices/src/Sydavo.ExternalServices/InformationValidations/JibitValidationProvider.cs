@@ -47,13 +47,13 @@ public class JibitValidationProvider:IInformationValidationProvider
             content = existDetail;
             path = _jibitConfigurations.RefereshTokenPath;
         }
-        var client = new HttpClient()
+        using var client = new HttpClient()
         {
             BaseAddress = new Uri(_jibitConfigurations.BaseUrl)
         };
         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         HttpContent stringContent = new StringContent(content);
-        var response = await client.PostAsync(path,
+        using var response = await client.PostAsync(path,
                                               stringContent,
                                               cancellationToken);
         response.EnsureSuccessStatusCode();
@@ -82,7 +82,7 @@ public class JibitValidationProvider:IInformationValidationProvider
             _logger.LogError(exp, "Authorization token is empty");
             throw exp;
         }
-        var client = new HttpClient()
+        using var client = new HttpClient()
         {
             BaseAddress = new Uri(_jibitConfigurations.BaseUrl),
             DefaultRequestHeaders =
@@ -107,7 +107,7 @@ public class JibitValidationProvider:IInformationValidationProvider
     }
     public async Task<bool> ValidateMobileNumberByNationalIdAsync(string nationalId, string mobile, CancellationToken cancellationToken)
     {
-        var responseMessage = await GetResponseAsync(
+        using var responseMessage = await GetResponseAsync(
                 _jibitConfigurations
                 .ValidateMobileNumberByNationalIdPath
                 .ParseNationalCodeParameter(nationalId)
@@ -120,7 +120,7 @@ public class JibitValidationProvider:IInformationValidationProvider
     public async Task<bool> ValidateCardByNationalIdAndBirthDateAsync(string nationalId, string cardNumber, DateTime birthDate, CancellationToken cancellationToken)
     {
         var date = birthDate.ToPersianDateString();
-        var responseMessage = await GetResponseAsync(
+        using var responseMessage = await GetResponseAsync(
                   _jibitConfigurations
                   .ValidateCardByNationalIdAndBirthDatePath
                   .ParseBirthDateParameter(date)
@@ -142,7 +142,7 @@ public class JibitValidationProvider:IInformationValidationProvider
     public async Task<bool> ValidateIbanByNationalIdAndBirthDateAsync(string nationalId, string iban, DateTime birthDate, CancellationToken cancellationToken)
     {
         var date = birthDate.ToPersianDateString();
-        var responseMessage = await GetResponseAsync(
+        using var responseMessage = await GetResponseAsync(
                   _jibitConfigurations
                   .ValidateIbanByNationalIdAndBirthDatePath
                   .ParseBirthDateParameter(date)
@@ -163,7 +163,7 @@ public class JibitValidationProvider:IInformationValidationProvider
 
     public async Task<JibitCardToIban?> CardToIbanAsync(string cardNumber, CancellationToken cancellationToken)
     {
-        var content = await GetResponseAsync(
+        using var content = await GetResponseAsync(
                 _jibitConfigurations
                 .CardToIbanPath
                 .ParseCardNumberParameter(cardNumber) ?? "",
