@@ -1,5 +1,6 @@
-// Not this program's code: the METHODS region of BuyTransactionRequestService.4.cs and
-// DoBuyWithCreditCardRequestStep2Async of BuyTransactionRequestService.5.cs, kept unchanged.
+// Not this program's code: the METHODS region that followed the constructor in
+// BuyTransactionRequestService.cs and DoBuyWithCreditCardRequestStep2Async that stood beside
+// BuyRequestStep1Async (BuyTransactionRequestService.Step1.cs), kept unchanged.
 // They repeat the interface's jobs against another model that no contract, entity or caller
 // here has; the project file leaves this file out of the build.
 using Sydavo.ApplicationSertvices.FiatWallets;

@@ -1,123 +1,119 @@
-using Sydavo.Pakages.BaseServices;
-using Microsoft.EntityFrameworkCore;
-using System;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Sydavo.Contracts.TransactionRequests.Dealings;
-using Sydavo.Domains.TransactionRequests.Dealings;
-using Sydavo.Contracts.CryptocurrencyWallets;
-using Sydavo.Contracts.Loyalties;
-using Sydavo.Contracts.UserBankAccounts;
-using Sydavo.Dtos.BankTransactions;
-using Sydavo.Dtos.TransactionRequests.Dealings;
-using Sydavo.Pakages.Exceptions;
-using Sydavo.Domains.BankTransactions;
+using Sydavo.Contracts.Accounts;
 using Sydavo.Contracts.BankTransactions;
 using Sydavo.Contracts.Cryptocurrencies;
-using Sydavo.Domains.Loyalties;
+using Sydavo.Contracts.CryptocurrencyWallets;
+using Sydavo.Contracts.Discounts;
+using Sydavo.Contracts.FiatWallets;
+using Sydavo.Contracts.Loyalties;
+using Sydavo.Contracts.TransactionRequests.Dealings;
+using Sydavo.Contracts.UserBankAccounts;
+using Sydavo.Domains.BankTransactions;
+using Sydavo.Domains.TransactionRequests.Dealings;
+using Sydavo.Infrastructures.Commons;
+using Sydavo.Pakages.BaseServices;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Sydavo.Pakages.Enums;
-using Sydavo.Domains.CryptocurrencyWallets;
+
+using System;
 using System.Collections.Generic;
-using Sydavo.Domains.Cryptocurrencies;
-using Sydavo.Pakages.Entities;
+using System.Linq;
+using Microsoft.Extensions.Options;
+using Sydavo.Dtos.Commons;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Sydavo.ApplicationSertvices.TransactionRequests.Dealings;
 
 public partial class BuyTransactionRequestService : BaseService<BuyTransactionRequest, Guid, BuyTransactionRequestService>, IBuyTransactionRequestService
 {
-    #region CreateStep2BuyWithCreditIranCash
-    public async Task<GetPaymentRequestResultDto> BuyRequestStep2CreditSydavoAsync(
-        CreditCardToSydavoWalletBuyRequestStep2Dto model, CancellationToken cancellationToken)
-    {
-        if (model.CardNumber == null)
-        {
-            throw new BadRequestException("شماره کارت ضروری است...");
-        }
 
-        var buyRequest = await _buyRequestTransactions
-                                    .Include(c => c.PriceHistory)
-                                    .Include(c => c.Cryptocurrency)
-                                    .ThenInclude(c => c.Prices.Where(c => !c.IsDeleted && c.Published))
-                                    .FirstOrDefaultAsync(c => c.Id == model.Id &&
-                            c.TransactionRequest.UserId == model.UserId &&
-                            c.TransactionState == TransactionState.Pending &&
-                            !c.IsDeleted, cancellationToken);
-        if (buyRequest == null)
-        {
-            throw new NotFoundException("تراکنشی ثبت نشده است...");
-        }
+    #region FIELDS
+    private readonly AppSettings _settings;
+    private readonly ICryptocurrencyService _cryptocurrencyService;
+    private readonly IUserCryptocurrencyWalletService _userCryptocurrencyWalletService;
+    private readonly IUserFiatWalletService _userFiatWalletService;
+    private readonly IDiscountService _discountService;
+    private readonly IUserLoyaltySettingService _userLoyaltySettingService;
+    private readonly IUserBankAccountService _userBankAccountService;
+    private readonly IPaymentProvider _paymentProvider;
+    private readonly IBankTransactionService _bankTransactionService;
+    private readonly IAccountService _accountService;
 
-        var userLoyalties = await _userLoyaltySettingService.GetAsync(
-            c => !c.IsDeleted && c.Id == model.UserId, cancellationToken);
+    private readonly DbSet<BuyTransactionRequest> _buyRequestTransactions;
+    private readonly DbSet<BankTransactionParameters> _bankTransactionParameters;
+    private readonly DbSet<BankTransaction> _bankTransactions;
 
-        var userBankAccount = await _userBankAccountService.GetAsync(
-                                c => !c.IsDeleted && c.UserId == model.UserId &&
-                                c.CardNumber.Value == model.CardNumber, cancellationToken);
-        if (userBankAccount == null)
-        {
-            throw new NotFoundException("این شماره کارت برای شما ثبت نشده است، لطفا ابتدا اقدام به ثبت آن نمایید.");
-        }
-
-        var dbTransaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
-
-        var userCryptocurrencyWallet = await _userCryptocurrencyWalletService.GetAsync(
-                                        c => c.UserId == buyRequest.TransactionRequest.UserId &&
-                                            !c.IsDeleted && c.Cryptocurrency.Id == buyRequest.Cryptocurrency.Id,
-                                            cancellationToken);
-        if (userCryptocurrencyWallet == null)
-        {
-            throw new NotFoundException("آدرس ولتی برای این ارز برای شما ثبت نشده است، با پشتیبانی تماس بگیرید...");
-        }
-
-        buyRequest.Step2CreditSydavo(userLoyalties, userBankAccount, userCryptocurrencyWallet);
-
-        await UpdateAsync(buyRequest, cancellationToken);
-
-        var transaction = BankTransaction.CreateBuyRequestTransaction(
-                buyRequest.TransactionRequest.UserId,
-                buyRequest.PaidPrice ?? 0,
-                PaymentMethod.CreditVoucher,
-                buyRequest.TransactionRequest,
-                buyRequest.UserBankAccount);
-
-        GetPaymentRequestResultDto? result = null;
-        try
-        {
-            var user = await _accountService.GetProfileAsync(buyRequest.TransactionRequest.UserId, cancellationToken);
-
-            result = await _paymentProvider.SendRequestAsync((int)(buyRequest.PaidPrice ?? 0), user.PhoneNumber!,
-                                buyRequest.Id.ToString(), "پرداخت خرید", model.CardNumber, cancellationToken);
-
-            transaction.AddParameter("Token", result.Token);
-
-            await _bankTransactions.AddAsync(transaction, cancellationToken);
-
-            await _dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-
-            await dbTransaction.CommitAsync(cancellationToken);
-        }
-        catch (BadRequestException e)
-        {
-            transaction.AddParameter("Errors", e.Message);
-
-            await _bankTransactions.AddAsync(transaction, cancellationToken);
-
-            await _dbContext.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-            await dbTransaction.CommitAsync(cancellationToken);
-
-            throw;
-        }
-        catch (Exception e)
-        {
-            _logger.LogError(e, e.Message);
-            await dbTransaction.RollbackAsync(cancellationToken);
-
-            throw;
-        }
-
-        return result!;
-    }
     #endregion
+
+    #region CTOR
+    public BuyTransactionRequestService(
+        ApplicationDbContext dbContext,
+        ILogger<BuyTransactionRequestService> logger,
+        ICryptocurrencyService cryptocurrencyService,
+        IUserLoyaltySettingService userLoyaltySettingService,
+        IPaymentProvider paymentProvider,
+        IBankTransactionService bankTransactionService,
+        IAccountService accountService,
+        IUserBankAccountService userBankAccountService,
+        IOptions<AppSettings> options,
+        IUserCryptocurrencyWalletService userCryptocurrencyWalletService,
+        IUserFiatWalletService userFiatWalletService,
+        IDiscountService discountService) : base(dbContext, logger)
+    {
+        _settings = options.Value;
+        _cryptocurrencyService = cryptocurrencyService;
+        _userLoyaltySettingService = userLoyaltySettingService;
+        _paymentProvider = paymentProvider;
+        _bankTransactionService = bankTransactionService;
+        _accountService = accountService;
+        _userBankAccountService = userBankAccountService;
+        _userCryptocurrencyWalletService = userCryptocurrencyWalletService;
+        _userFiatWalletService = userFiatWalletService;
+        _buyRequestTransactions = _dbContext.Set<BuyTransactionRequest>();
+        _bankTransactionParameters = _dbContext.Set<BankTransactionParameters>();
+        _bankTransactions = _dbContext.Set<BankTransaction>();
+        _discountService = discountService;
+    }
+
+    #endregion
+
+    #region IMPLEMENT
+
+    public override async Task<BuyTransactionRequest> GetAsync(System.Linq.Expressions.Expression<Func<BuyTransactionRequest, bool>> predicate, CancellationToken cancellationToken)
+    {
+        return await _buyRequestTransactions
+            .Where(predicate)
+            .Include(c => c.TransactionRequest)
+            .ThenInclude(c => c.BankTransaction)
+            .ThenInclude(c => c.Parameters)
+            .Include(c => c.Cryptocurrency)
+            .Include(c => c.UserCryptocurrencyWallet)
+            .Include(c => c.UserFiatWallet)
+            .Include(c => c.UserBankAccount)
+            .Include(c => c.PriceHistory)
+            .Include(c => c.Discount)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    public override async Task<IEnumerable<BuyTransactionRequest>> GetSortedListDESCAsync(System.Linq.Expressions.Expression<Func<BuyTransactionRequest, object>> orderByDesc, System.Linq.Expressions.Expression<Func<BuyTransactionRequest, bool>> predicate, int pageSize = 50, int pageNumber = 1, CancellationToken cancellationToken = default)
+    {
+        return await _buyRequestTransactions
+            .Where(predicate)
+            .Include(c => c.TransactionRequest)
+            .ThenInclude(c => c.BankTransaction)
+            .ThenInclude(c => c.Parameters)
+            .Include(c => c.Cryptocurrency)
+            .Include(c => c.UserCryptocurrencyWallet)
+            .Include(c => c.UserFiatWallet)
+            .Include(c => c.UserBankAccount)
+            .Include(c => c.PriceHistory)
+            .Include(c => c.Discount)
+            .OrderByDescending(orderByDesc)
+            .Skip((pageNumber - 1) * pageSize)
+            .Take(pageSize)
+        .ToListAsync(cancellationToken);
+    }
+
+    #endregion
+
 }
