@@ -71,7 +71,7 @@ public partial class BuyTransactionRequestService : BaseService<BuyTransactionRe
 
                 bankTransaction.ChangeState(TransactionState.Verified);
                 result.VerifyTransaction(bankTransaction);
-                if ((result as DealingTransactionRequest).CryptocurrencyPaymentMethod == CryptocurrencyPaymentMethod.BankTransfer)
+                if (result.CryptocurrencyPaymentMethod == CryptocurrencyPaymentMethod.BankTransfer)
                     result.VerifyCryptoTransaction(null);
                 else
                 {

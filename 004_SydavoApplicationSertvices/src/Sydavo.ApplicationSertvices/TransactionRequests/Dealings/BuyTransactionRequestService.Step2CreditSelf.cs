@@ -42,7 +42,7 @@ namespace Sydavo.ApplicationSertvices.TransactionRequests.Dealings
                 .ThenInclude(c => c.Prices.Where(c => !c.IsDeleted && c.Published))
                 .FirstOrDefaultAsync(c => c.Id == model.Id
                                           && c.TransactionRequest.UserId == model.UserId
-                                          && (int)c.TransactionState == (int)(Pakages.Enums.TransactionState.Pending)
+                                          && c.TransactionState == Pakages.Enums.TransactionState.Pending
                                           && !c.IsDeleted, cancellationToken);
 
             if (buyRequest == null)

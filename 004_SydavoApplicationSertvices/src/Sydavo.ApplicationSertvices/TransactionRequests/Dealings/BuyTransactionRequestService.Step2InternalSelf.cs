@@ -24,7 +24,7 @@ public partial class BuyTransactionRequestService : BaseService<BuyTransactionRe
             .Include(c => c.PriceHistory)
             .Include(c => c.Cryptocurrency)
             .ThenInclude(c => c.Prices.Where(c => !c.IsDeleted && c.Published))
-            .FirstOrDefaultAsync(c => c.IsDeleted == false && (TransactionState)c.TransactionState == TransactionState.Pending && c.Id == model.Id && c.TransactionRequest.UserId == model.UserId, cancellationToken);
+            .FirstOrDefaultAsync(c => c.IsDeleted == false && c.TransactionState == TransactionState.Pending && c.Id == model.Id && c.TransactionRequest.UserId == model.UserId, cancellationToken);
         if (buyRequest == null)
         {
             throw new NotFoundException("تراکنشی ثبت نشده است...");

@@ -163,7 +163,7 @@ public class SellTransactionRequestService : BaseService<SellTransactionRequest,
             .ThenInclude(c => c.Prices.Where(c => !c.IsDeleted && c.Published))
             .Include(c => c.UserCryptocurrencyWallet)
             .Include(c => c.UserBankAccount)
-            .FirstOrDefaultAsync(c => c.Id == id && c.TransactionRequest.UserId == userId && ((int)c.TransactionState == (int)TransactionState.Pending) && c.IsDeleted == false, cancellationToken);
+            .FirstOrDefaultAsync(c => c.Id == id && c.TransactionRequest.UserId == userId && c.TransactionState == TransactionState.Pending && c.IsDeleted == false, cancellationToken);
 
         if (sellRequest == null)
             throw new NotFoundException("تراکنشی ثبت نشده است...");
@@ -198,7 +198,7 @@ public class SellTransactionRequestService : BaseService<SellTransactionRequest,
             .ThenInclude(c => c.Prices.Where(c => !c.IsDeleted && c.Published))
             .Include(c => c.UserCryptocurrencyWallet)
             .Include(c => c.UserBankAccount)
-            .FirstOrDefaultAsync(c => c.Id == model.Id && c.TransactionRequest.UserId == model.UserId && (int)c.TransactionState == (int)TransactionState.Pending && c.IsDeleted == false, cancellationToken);
+            .FirstOrDefaultAsync(c => c.Id == model.Id && c.TransactionRequest.UserId == model.UserId && c.TransactionState == TransactionState.Pending && c.IsDeleted == false, cancellationToken);
 
         if (sellRequest == null)
             throw new NotFoundException("تراکنشی ثبت نشده است...");
@@ -241,7 +241,7 @@ public class SellTransactionRequestService : BaseService<SellTransactionRequest,
             .ThenInclude(c => c.Prices.Where(c => !c.IsDeleted && c.Published))
             .Include(c => c.UserCryptocurrencyWallet)
             .Include(c => c.UserBankAccount)
-            .FirstOrDefaultAsync(c => c.Id == id && c.TransactionRequest.UserId == userId && ((int)c.TransactionState == (int)TransactionState.Pending) && c.IsDeleted == false, cancellationToken);
+            .FirstOrDefaultAsync(c => c.Id == id && c.TransactionRequest.UserId == userId && c.TransactionState == TransactionState.Pending && c.IsDeleted == false, cancellationToken);
 
         if (sellRequest == null)
             throw new NotFoundException("تراکنشی ثبت نشده است...");
