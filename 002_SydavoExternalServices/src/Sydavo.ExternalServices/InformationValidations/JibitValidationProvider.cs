@@ -43,7 +43,6 @@ public class JibitValidationProvider:IInformationValidationProvider
         }
         if (!string.IsNullOrEmpty(existDetail))
         {
-            var model = JsonConvert.DeserializeObject<JibitAuthorization>(existDetail);
             content = existDetail;
             path = _jibitConfigurations.RefereshTokenPath;
         }
@@ -73,14 +72,14 @@ public class JibitValidationProvider:IInformationValidationProvider
         var token = await GetAuthorizationAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(token))
         {
-            var exp = new FailedDependencyException(
+            var exception = new FailedDependencyException(
                   "در حال حاضر سیستم قادر به استعلام نیست، لطفا پس از مدتی مجددا تلاش کنید",
                   new()
                   {
                       new ValidationError("Authorization", "Token is empty")
                   });
-            _logger.LogError(exp, "Authorization token is empty");
-            throw exp;
+            _logger.LogError(exception, "Authorization token is empty");
+            throw exception;
         }
         using var client = new HttpClient()
         {
@@ -94,14 +93,14 @@ public class JibitValidationProvider:IInformationValidationProvider
         response.EnsureSuccessStatusCode();
         if (response.StatusCode != HttpStatusCode.OK)
         {
-            var exp = new FailedDependencyException(
+            var exception = new FailedDependencyException(
                    "در حال حاضر سیستم قادر به استعلام نیست، لطفا پس از مدتی مجددا تلاش کنید",
                    new()
                    {
                       new ValidationError("StatusCode", $"{response.StatusCode}")
                    });
-            _logger.LogError(exp, $"StatusCode {response.StatusCode}");
-            throw exp;
+            _logger.LogError(exception, $"StatusCode {response.StatusCode}");
+            throw exception;
         }
         return response;
     }
@@ -163,12 +162,12 @@ public class JibitValidationProvider:IInformationValidationProvider
 
     public async Task<JibitCardToIban?> CardToIbanAsync(string cardNumber, CancellationToken cancellationToken)
     {
-        using var content = await GetResponseAsync(
+        using var responseMessage = await GetResponseAsync(
                 _jibitConfigurations
                 .CardToIbanPath
                 .ParseCardNumberParameter(cardNumber) ?? "",
                 cancellationToken);
-        var value = await content.Content.ReadAsStringAsync(cancellationToken);
+        var value = await responseMessage.Content.ReadAsStringAsync(cancellationToken);
         try
         {
             return JsonConvert.DeserializeObject<JibitCardToIban>(value);
@@ -176,7 +175,7 @@ public class JibitValidationProvider:IInformationValidationProvider
         catch (Exception ex)
         {
             _logger.LogError(ex, value);
-            throw new BadRequestException(content.Content);
+            throw new BadRequestException(responseMessage.Content);
         }
     }
 }

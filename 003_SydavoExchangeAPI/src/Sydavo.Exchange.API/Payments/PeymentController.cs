@@ -39,17 +39,17 @@ public class PeymentController : SydavoBaseController
     [AllowAnonymous]
     public async Task<IActionResult> Callback(string token, string payment_status, CancellationToken cancellationToken) 
     {
-        var model = await _bankTransactionService.GetAsync(c => c.Parameters.Any(d => d.Key == "Token" && d.Value == token), c => c.Parameters, cancellationToken);
+        var bankTransaction = await _bankTransactionService.GetAsync(c => c.Parameters.Any(d => d.Key == "Token" && d.Value == token), c => c.Parameters, cancellationToken);
 
-        if (model == null)
+        if (bankTransaction == null)
         {
             _logger.LogError("Token: {Token} not stored.", token);
             throw new BadRequestException("توکن ذخیره نشده است...");
         }
 
-        var result = model.IsBuyTransaction()
-            ? await _buyTransactionRequestService.PaymentVerificationAsync(model, token, payment_status, cancellationToken)
-            : await _depositCurrencyTransactionRequestService.PaymentVerificationAsync(model, token, payment_status, cancellationToken);
+        var result = bankTransaction.IsBuyTransaction()
+            ? await _buyTransactionRequestService.PaymentVerificationAsync(bankTransaction, token, payment_status, cancellationToken)
+            : await _depositCurrencyTransactionRequestService.PaymentVerificationAsync(bankTransaction, token, payment_status, cancellationToken);
 
         return Redirect(result);
     }   

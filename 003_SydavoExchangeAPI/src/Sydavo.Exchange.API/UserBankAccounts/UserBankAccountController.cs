@@ -38,11 +38,11 @@ public class UserBankAccountController : SydavoBaseController
 
         var userId = ApplicationContext?.UserInfo?.Id;
 
-        var transactionRequests = await _userBankAccountService
+        var bankAccounts = await _userBankAccountService
          .GetListAsync<Domains.Banks.Bank>(
              c => c.UserId == userId && !c.IsDeleted, c => c.Bank, cancellationToken);
 
-        return transactionRequests.ToUserModel();
+        return bankAccounts.ToUserModel();
     }
 
     [HttpGet("{id}")]
@@ -53,10 +53,10 @@ public class UserBankAccountController : SydavoBaseController
 
         var userId = ApplicationContext?.UserInfo?.Id;
 
-        var transactionRequest = await _userBankAccountService.GetAsync<Domains.Banks.Bank>(
+        var bankAccount = await _userBankAccountService.GetAsync<Domains.Banks.Bank>(
                         c => c.UserId == userId && c.Id == id && !c.IsDeleted, c => c.Bank, cancellationToken);
 
-        return transactionRequest.ToUserModel();
+        return bankAccount.ToUserModel();
     }
 
     [HttpPost]
@@ -66,9 +66,7 @@ public class UserBankAccountController : SydavoBaseController
             throw new UnauthorizedException();
 
         var userId = ApplicationContext?.UserInfo?.Id;
-        var bank = default(Domains.Banks.Bank);
-
-        bank = await _bankService.GetAsync(b =>
+        var bank = await _bankService.GetAsync(b =>
                b.CardFormats.Select(c => c.Value).Contains(model.CardNumber.Substring(0, 6)) && !b.IsDeleted, cancellationToken);
 
         if (bank == null)

@@ -28,33 +28,33 @@ public class UserCryptocurrencyWalletService : BaseService<UserCryptocurrencyWal
     {
         if (await _userCryptocurrencyWallet.AnyAsync(c => c.UserId == item.UserId && c.Cryptocurrency.Id == item.Cryptocurrency.Id && !c.IsDeleted))
         {
-            var contMixed = await _userCryptocurrencyWallet.Include(c => c.Wallets).FirstOrDefaultAsync(c => c.UserId == item.UserId && c.Cryptocurrency.Id == item.Cryptocurrency.Id && !c.IsDeleted);
+            var userCryptocurrencyWallet = await _userCryptocurrencyWallet.Include(c => c.Wallets).FirstOrDefaultAsync(c => c.UserId == item.UserId && c.Cryptocurrency.Id == item.Cryptocurrency.Id && !c.IsDeleted);
 
-            foreach (var w in item.Wallets)
+            foreach (var wallet in item.Wallets)
             {
-                if (!contMixed.Wallets.Any(c => c.Address == w.Address))
+                if (!userCryptocurrencyWallet.Wallets.Any(c => c.Address == wallet.Address))
                 {
-                    contMixed.AddWallet(w.Address, w.Standard, w.HasMemo, w.Memo1, w.Memo2, w.DepositFee, w.WithdrawFee, w.TransferInterval);
+                    userCryptocurrencyWallet.AddWallet(wallet.Address, wallet.Standard, wallet.HasMemo, wallet.Memo1, wallet.Memo2, wallet.DepositFee, wallet.WithdrawFee, wallet.TransferInterval);
                 }
                 else
                 {
-                    var oldWallet = contMixed.Wallets.FirstOrDefault(c => c.Address == w.Address);
-                    oldWallet!.Standard = w.Standard;
-                    oldWallet.HasMemo = w.HasMemo;
-                    oldWallet.Memo1 = w.Memo1;
-                    oldWallet.Memo2 = w.Memo2;
-                    oldWallet.IsActive = w.IsActive;
-                    oldWallet.DepositFee = w.DepositFee;
-                    oldWallet.WithdrawFee = w.WithdrawFee;
-                    oldWallet.TransferInterval = w.TransferInterval;
+                    var oldWallet = userCryptocurrencyWallet.Wallets.FirstOrDefault(c => c.Address == wallet.Address);
+                    oldWallet!.Standard = wallet.Standard;
+                    oldWallet.HasMemo = wallet.HasMemo;
+                    oldWallet.Memo1 = wallet.Memo1;
+                    oldWallet.Memo2 = wallet.Memo2;
+                    oldWallet.IsActive = wallet.IsActive;
+                    oldWallet.DepositFee = wallet.DepositFee;
+                    oldWallet.WithdrawFee = wallet.WithdrawFee;
+                    oldWallet.TransferInterval = wallet.TransferInterval;
                 }
             }
 
-            if (!contMixed.Published) contMixed.UnArchive();
-            if (contMixed.IsDeleted) contMixed.UnDelete();
-            if (!contMixed.IsDeleted && contMixed.Published) contMixed.Update();
+            if (!userCryptocurrencyWallet.Published) userCryptocurrencyWallet.UnArchive();
+            if (userCryptocurrencyWallet.IsDeleted) userCryptocurrencyWallet.UnDelete();
+            if (!userCryptocurrencyWallet.IsDeleted && userCryptocurrencyWallet.Published) userCryptocurrencyWallet.Update();
 
-            await UpdateAsync(contMixed, cancellationToken);
+            await UpdateAsync(userCryptocurrencyWallet, cancellationToken);
         }
         else
         {

@@ -38,10 +38,10 @@ public class DepositCryptocurrencyTransactionRequestController : SydavoBaseContr
         }
 
         var userId = ApplicationContext?.UserInfo?.Id;
-        var x = await _depositTransactionRequestService.GetSortedListDESCAsync(c => c.CreatedDateTime,
+        var deposits = await _depositTransactionRequestService.GetSortedListDESCAsync(c => c.CreatedDateTime,
             c => c.TransactionRequest.UserId == userId && !c.IsDeleted, pageSize, pageNumber, cancellationToken);
 
-        return x is null ? throw new NotFoundException("تراکنشی یافت نشد...") : x.ToUserModel();
+        return deposits is null ? throw new NotFoundException("تراکنشی یافت نشد...") : deposits.ToUserModel();
     }
 
     [HttpGet]
@@ -49,10 +49,10 @@ public class DepositCryptocurrencyTransactionRequestController : SydavoBaseContr
         , CancellationToken cancellationToken = default)
     {
         var userId = GetUserId();
-        var x = await _depositTransactionRequestService.GetAsync(
+        var deposit = await _depositTransactionRequestService.GetAsync(
             c => c.TransactionRequest.UserId == userId && !c.IsDeleted && c.Id == id, cancellationToken);
 
-        return x is null ? throw new NotFoundException("تراکنشی یافت نشد...") : x.ToUserModel();
+        return deposit is null ? throw new NotFoundException("تراکنشی یافت نشد...") : deposit.ToUserModel();
     }
 
     [HttpPost]
@@ -74,18 +74,18 @@ public class DepositCryptocurrencyTransactionRequestController : SydavoBaseContr
     [Authorize(Roles = "Admin")]
     public async Task VerifyAsync(Guid id, Guid userId, CancellationToken cancellationToken)
     {
-        var x = await _depositTransactionRequestService.GetAsync(c =>
+        var deposit = await _depositTransactionRequestService.GetAsync(c =>
                 c.Id == id && c.TransactionRequest.UserId == userId && !c.IsDeleted &&
                 c.CryptocurrencyTransactionState == Pakages.Enums.CryptoTransactionState.Pending,
             c => c.UserCryptocurrencyWallet, cancellationToken);
 
-        if (x is null)
+        if (deposit is null)
         {
             throw new NotFoundException("تراکنشی برای تایید وجود ندارد!!!");
         }
 
-        x.Verify();
-        await _depositTransactionRequestService.UpdateAsync(x, cancellationToken);
+        deposit.Verify();
+        await _depositTransactionRequestService.UpdateAsync(deposit, cancellationToken);
     }
 
 }

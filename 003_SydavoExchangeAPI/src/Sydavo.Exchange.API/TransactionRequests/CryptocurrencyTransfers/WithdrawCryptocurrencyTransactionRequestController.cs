@@ -91,22 +91,22 @@ public class WithdrawCryptocurrencyTransactionRequestController :
         CancellationToken cancellationToken)
     {
         var userId = GetUserId();
-        var db = await _userCryptocurrencyWalletService.GetAsync(c =>
+        var userCryptocurrencyWallet = await _userCryptocurrencyWalletService.GetAsync(c =>
             !c.IsDeleted
             && c.UserId == userId
             && c.Cryptocurrency.Id == model.CryptocurrencyId,
             cancellationToken);
-        if (db == null) throw new NotFoundException("برای رمزارز کیف پولی برای شما وجود ندارد، با پشتیبانی تماس بگیرید...");
+        if (userCryptocurrencyWallet == null) throw new NotFoundException("برای رمزارز کیف پولی برای شما وجود ندارد، با پشتیبانی تماس بگیرید...");
 
-        if (db.InternalWallet.Inventory < model.Amount) throw new BadRequestException("موجوی شما کافی نیست!!!");
+        if (userCryptocurrencyWallet.InternalWallet.Inventory < model.Amount) throw new BadRequestException("موجوی شما کافی نیست!!!");
 
         var user = await _accountService.GetProfileAsync(userId, cancellationToken);
 
         model.SetUserId(userId);
 
-        var test = _settings.Developers.Any(c => c == user.PhoneNumber);
+        var isDeveloper = _settings.Developers.Any(c => c == user.PhoneNumber);
 
-        var code = test ? _settings.DeveloperCode : RandomExtension.RandomString(5, true);
+        var code = isDeveloper ? _settings.DeveloperCode : RandomExtension.RandomString(5, true);
 
         VerificationDto<WithdrawCryptocurrencyDto> verification = new()
         {
@@ -118,7 +118,7 @@ public class WithdrawCryptocurrencyTransactionRequestController :
         var saltKey = RandomExtension.RandomString(20);
         var tempToken = GenerateToken(user.PhoneNumber, saltKey);
 
-        if (test || await _smsProvider.SendAsync(user.PhoneNumber, string.Format(_settings.OTPMessage, code)))
+        if (isDeveloper || await _smsProvider.SendAsync(user.PhoneNumber, string.Format(_settings.OTPMessage, code)))
         {
             await _cache.AddAsync($"crypto:withdraw:otp:{tempToken}", verification, TimeSpan.FromMinutes(5));
         }
@@ -158,8 +158,8 @@ public class WithdrawCryptocurrencyTransactionRequestController :
     {
         GetUserId();
 
-        var exited = await _cache.ExistsAsync($"crypto:withdraw:otp:{tempToken}");
-        if (!exited) throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
+        var exists = await _cache.ExistsAsync($"crypto:withdraw:otp:{tempToken}");
+        if (!exists) throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
         var verification = await _cache.GetAsync<VerificationDto<WithdrawCryptocurrencyDto>>($"crypto:withdraw:otp:{tempToken}");
         // each code is tried three times at most
         if (await _cache.Database.StringIncrementAsync($"crypto:withdraw:otp:attempts:{tempToken}") > 3) throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
@@ -180,7 +180,7 @@ public class WithdrawCryptocurrencyTransactionRequestController :
         CancellationToken cancellationToken)
     {
 
-        var db = await _withdrawRequestService.GetAsync(c =>
+        var withdraw = await _withdrawRequestService.GetAsync(c =>
             !c.IsDeleted &&
             c.Id == id &&
             c.TransactionRequest.UserId == userId &&
@@ -188,11 +188,11 @@ public class WithdrawCryptocurrencyTransactionRequestController :
             c => c.UserCryptocurrencyWallet,
             cancellationToken);
 
-        if (db == null) throw new NotFoundException("تراکنشی برای تایید وجود ندارد!!!");
+        if (withdraw == null) throw new NotFoundException("تراکنشی برای تایید وجود ندارد!!!");
 
-        db.Verify(txid);
+        withdraw.Verify(txid);
 
-        await _withdrawRequestService.UpdateAsync(db, cancellationToken);
+        await _withdrawRequestService.UpdateAsync(withdraw, cancellationToken);
     }
 
 }

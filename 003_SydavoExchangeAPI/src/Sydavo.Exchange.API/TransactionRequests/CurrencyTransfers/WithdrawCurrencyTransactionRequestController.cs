@@ -182,9 +182,9 @@ namespace Sydavo.Exchange.API.TransactionRequests.CurrencyTransfers
 
             var userId = GetUserId();
 
-            var isExits = await _cache.ExistsAsync("fiat:withdraw:otp:" + tempToken);
+            var exists = await _cache.ExistsAsync("fiat:withdraw:otp:" + tempToken);
 
-            if (!isExits)
+            if (!exists)
                 throw new NotFoundException("کد تایید شما منقضی شده است دوباره تلاش کنید!!!");
 
             var verification = await _cache.GetAsync<VerificationDto<WithdrawCurrencyDto>>("fiat:withdraw:otp:" + tempToken);

@@ -49,13 +49,13 @@ public class DepositCryptocurrencyTransactionRequestService : BaseService<Deposi
             throw new NotFoundException("این رمزارز توسط ارزانو پشتیبانی نمی شود.");
         }
 
-        var w = await _userCryptocurrencyWallets.FirstOrDefaultAsync(c => !c.IsDeleted && c.UserId == model.UserId && c.Cryptocurrency.Id == model.CryptocurrencyId, cancellationToken);
-        if (w is null)
+        var userCryptocurrencyWallet = await _userCryptocurrencyWallets.FirstOrDefaultAsync(c => !c.IsDeleted && c.UserId == model.UserId && c.Cryptocurrency.Id == model.CryptocurrencyId, cancellationToken);
+        if (userCryptocurrencyWallet is null)
         {
             throw new NotFoundException("آدرس والتی برای این رمزارز در ارزانو برای شما ثبت نشده است.");
         }
 
-        DepositCryptocurrencyTransactionRequest deposit = DepositCryptocurrencyTransactionRequest.Create(crypto, w, model.UserId ?? Guid.Empty, model.Amount.GetValueOrDefault(), model.Txid, model.NetworkStandard.GetValueOrDefault());
+        DepositCryptocurrencyTransactionRequest deposit = DepositCryptocurrencyTransactionRequest.Create(crypto, userCryptocurrencyWallet, model.UserId ?? Guid.Empty, model.Amount.GetValueOrDefault(), model.Txid, model.NetworkStandard.GetValueOrDefault());
 
         await _depositCryptocurrencyTransactionRequests.AddAsync(deposit, cancellationToken);
         await _dbContext.SaveChangesAsync(cancellationToken);

@@ -50,24 +50,24 @@ public class WithdrawCryptocurrencyTransactionRequestService : BaseService<Withd
             throw new NotFoundException("این رمزارز توسط ارزانو پشتیبانی نمی شود.");
         }
         
-        var w = await _userCryptocurrencyWallets.FirstOrDefaultAsync(c => !c.IsDeleted && c.UserId == model.UserId && c.Cryptocurrency.Id == model.CryptocurrencyId, cancellationToken);
-        if (w is null)
+        var userCryptocurrencyWallet = await _userCryptocurrencyWallets.FirstOrDefaultAsync(c => !c.IsDeleted && c.UserId == model.UserId && c.Cryptocurrency.Id == model.CryptocurrencyId, cancellationToken);
+        if (userCryptocurrencyWallet is null)
         {
 
             throw new NotFoundException("آدرس والتی برای این رمزارز در ارزانو برای شما ثبت نشده است.");
         }
 
-        var n = w.Wallets.FirstOrDefault(c => c.Address == model.Wallet.Address && c.Standard == model.Wallet.NetworkStandard);
-        if (n is null)
+        var wallet = userCryptocurrencyWallet.Wallets.FirstOrDefault(c => c.Address == model.Wallet.Address && c.Standard == model.Wallet.NetworkStandard);
+        if (wallet is null)
         {
             throw new NotFoundException("آدرس ولت ثبت نشده است");
         }
 
-        WithdrawCryptocurrencyTransactionRequest deposit = WithdrawCryptocurrencyTransactionRequest.Create(crypto, w, model.UserId ?? Guid.Empty, model.Amount.GetValueOrDefault(), n);
+        WithdrawCryptocurrencyTransactionRequest withdraw = WithdrawCryptocurrencyTransactionRequest.Create(crypto, userCryptocurrencyWallet, model.UserId ?? Guid.Empty, model.Amount.GetValueOrDefault(), wallet);
 
-        await _withdrawCryptocurrencyTransactionRequests.AddAsync(deposit, cancellationToken);
+        await _withdrawCryptocurrencyTransactionRequests.AddAsync(withdraw, cancellationToken);
         await _dbContext.SaveChangesAsync(cancellationToken);
 
-        return deposit.Id;
+        return withdraw.Id;
     }
 }

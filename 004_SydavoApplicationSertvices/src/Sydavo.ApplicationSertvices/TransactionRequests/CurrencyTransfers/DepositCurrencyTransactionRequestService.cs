@@ -61,8 +61,8 @@ public class DepositCurrencyTransactionRequestService : BaseService<DepositCurre
         if (userBankAccount is null)
             throw new NotFoundException("این شماره کارت برای شما ثبت نشده است، لطفا ابتدا اقدام به ثبت آن نمایید.");
 
-        var w = await _userFiatWallets.FirstOrDefaultAsync(c => c.UserId == model.UserId);
-        if (w is null)
+        var userFiatWallet = await _userFiatWallets.FirstOrDefaultAsync(c => c.UserId == model.UserId);
+        if (userFiatWallet is null)
         {
             _logger.LogError("Deposit reguest wallet not found for {UserId}", model.UserId);
             throw new NotFoundException("آدرس کیف پول شما پیدا نشد، با پشتیبانی در تماس باشید...");
@@ -71,7 +71,7 @@ public class DepositCurrencyTransactionRequestService : BaseService<DepositCurre
         if (!model.UserId.HasValue)
             throw new BadRequestException(nameof(model.UserId));
 
-        var deposit = DepositCurrencyTransactionRequest.CreateByCreditCard(model.UserId.HasValue ? model.UserId.Value : Guid.Empty, "افزایش موجودی", model.Amount, userBankAccount, w);
+        var deposit = DepositCurrencyTransactionRequest.CreateByCreditCard(model.UserId.HasValue ? model.UserId.Value : Guid.Empty, "افزایش موجودی", model.Amount, userBankAccount, userFiatWallet);
         await _depositCurrencyTransactionRequests.AddAsync(deposit, cancellationToken);
         await _dbContext.SaveChangesAsync(cancellationToken);
 
@@ -116,8 +116,8 @@ public class DepositCurrencyTransactionRequestService : BaseService<DepositCurre
         if (userBankAccount is null)
             throw new NotFoundException("این شماره کارت برای شما ثبت نشده است، لطفا ابتدا اقدام به ثبت آن نمایید.");
 
-        var w = await _userFiatWallets.FirstOrDefaultAsync(c => c.UserId == model.UserId);
-        if (w is null)
+        var userFiatWallet = await _userFiatWallets.FirstOrDefaultAsync(c => c.UserId == model.UserId);
+        if (userFiatWallet is null)
         {
             _logger.LogError("Deposit reguest wallet not found for {UserId}", model.UserId);
             throw new NotFoundException("آدرس کیف پول شما پیدا نشد، با پشتیبانی در تماس باشید...");
@@ -126,7 +126,7 @@ public class DepositCurrencyTransactionRequestService : BaseService<DepositCurre
         if (!model.UserId.HasValue)
             throw new BadRequestException(nameof(model.UserId));
 
-        var deposit = DepositCurrencyTransactionRequest.CreateByDirectDebit(model.UserId.HasValue ? model.UserId.Value : Guid.Empty, "افزایش موجودی", model.Amount, userBankAccount, w, model.TargetIban, model.DepositIdentity);
+        var deposit = DepositCurrencyTransactionRequest.CreateByDirectDebit(model.UserId.HasValue ? model.UserId.Value : Guid.Empty, "افزایش موجودی", model.Amount, userBankAccount, userFiatWallet, model.TargetIban, model.DepositIdentity);
         await _depositCurrencyTransactionRequests.AddAsync(deposit, cancellationToken);
         await _dbContext.SaveChangesAsync(cancellationToken);
 

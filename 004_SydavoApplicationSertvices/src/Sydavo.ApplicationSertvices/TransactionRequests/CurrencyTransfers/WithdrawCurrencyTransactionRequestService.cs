@@ -89,14 +89,14 @@ public class WithdrawCurrencyTransactionRequestService : BaseService<WithdrawCur
             throw new NotFoundException("حسابی با این مشخصات برای شما پیدا نشد...");
         }
 
-        var w = await _userFiatWallets.FirstOrDefaultAsync(c => c.UserId == model.UserId);
-        if (w is null)
+        var userFiatWallet = await _userFiatWallets.FirstOrDefaultAsync(c => c.UserId == model.UserId);
+        if (userFiatWallet is null)
         {
             _logger.LogError("Deposit reguest wallet not found for {UserId}", model.UserId);
             throw new NotFoundException("آدرس کیف پول شما پیدا نشد، با پشتیبانی در تماس باشید...");
         }
 
-        WithdrawCurrencyTransactionRequest withdraw = WithdrawCurrencyTransactionRequest.Create(model.UserId ?? throw new BadRequestException("UserId"), "برداشت از کیف پول ارزانو", model.Amount.GetValueOrDefault(), userBankAccount, w);
+        WithdrawCurrencyTransactionRequest withdraw = WithdrawCurrencyTransactionRequest.Create(model.UserId ?? throw new BadRequestException("UserId"), "برداشت از کیف پول ارزانو", model.Amount.GetValueOrDefault(), userBankAccount, userFiatWallet);
         await _withdrawCurrencyTransactionRequests.AddAsync(withdraw, cancellationToken);
         await _dbContext.SaveChangesAsync(cancellationToken);
 
