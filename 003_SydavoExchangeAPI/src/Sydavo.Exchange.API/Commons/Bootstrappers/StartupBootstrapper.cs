@@ -95,8 +95,7 @@ public static class StartupBootstrapper
 
     public static bool IsSeed(params string[] args)
     {
-        var seed = args.Contains("/seed");
-        return seed;
+        return args.Contains("/seed");
     }
 
     public static void SeedSydavo(this IConfiguration configuration, bool seed = false)
@@ -104,13 +103,10 @@ public static class StartupBootstrapper
         if (seed)
         {
             var logger = Log.ForContext("SourceContext", "Sydavo.Exchange.API.Commons.Bootstrappers.StartupBootstrapper");
-            if (seed)
-            {
-                logger.Information("Seeding database...");
-                var connectionString = configuration.GetConnectionString("IdentityConnection");
-                SeedData.EnsureSeedData(connectionString);
-                logger.Information("Done seeding database.");
-            }
+            logger.Information("Seeding database...");
+            var connectionString = configuration.GetConnectionString("IdentityConnection");
+            SeedData.EnsureSeedData(connectionString);
+            logger.Information("Done seeding database.");
 
             Log.CloseAndFlush();
         }

@@ -71,11 +71,11 @@ public class DepositCurrencyTransactionRequestService : BaseService<DepositCurre
         if (!model.UserId.HasValue)
             throw new BadRequestException(nameof(model.UserId));
 
-        var deposit = DepositCurrencyTransactionRequest.CreateByCreditCard(model.UserId.HasValue ? model.UserId.Value : Guid.Empty, "افزایش موجودی", model.Amount, userBankAccount, userFiatWallet);
+        var deposit = DepositCurrencyTransactionRequest.CreateByCreditCard(model.UserId ?? Guid.Empty, "افزایش موجودی", model.Amount, userBankAccount, userFiatWallet);
         await _depositCurrencyTransactionRequests.AddAsync(deposit, cancellationToken);
         await _dbContext.SaveChangesAsync(cancellationToken);
 
-        var bankTransaction = BankTransaction.IncreaseInventory(model.UserId.HasValue ? model.UserId.Value : Guid.Empty, model.Amount, PaymentMethod.Card2Card, deposit.TransactionRequest, userBankAccount);
+        var bankTransaction = BankTransaction.IncreaseInventory(model.UserId ?? Guid.Empty, model.Amount, PaymentMethod.Card2Card, deposit.TransactionRequest, userBankAccount);
         var transaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
         try
         {
@@ -126,11 +126,11 @@ public class DepositCurrencyTransactionRequestService : BaseService<DepositCurre
         if (!model.UserId.HasValue)
             throw new BadRequestException(nameof(model.UserId));
 
-        var deposit = DepositCurrencyTransactionRequest.CreateByDirectDebit(model.UserId.HasValue ? model.UserId.Value : Guid.Empty, "افزایش موجودی", model.Amount, userBankAccount, userFiatWallet, model.TargetIban, model.DepositIdentity);
+        var deposit = DepositCurrencyTransactionRequest.CreateByDirectDebit(model.UserId ?? Guid.Empty, "افزایش موجودی", model.Amount, userBankAccount, userFiatWallet, model.TargetIban, model.DepositIdentity);
         await _depositCurrencyTransactionRequests.AddAsync(deposit, cancellationToken);
         await _dbContext.SaveChangesAsync(cancellationToken);
 
-        var bankTransaction = BankTransaction.IncreaseInventory(model.UserId.HasValue ? model.UserId.Value : Guid.Empty, model.Amount, PaymentMethod.DirectDebit, deposit.TransactionRequest, userBankAccount);
+        var bankTransaction = BankTransaction.IncreaseInventory(model.UserId ?? Guid.Empty, model.Amount, PaymentMethod.DirectDebit, deposit.TransactionRequest, userBankAccount);
         var transaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
         try
         {
