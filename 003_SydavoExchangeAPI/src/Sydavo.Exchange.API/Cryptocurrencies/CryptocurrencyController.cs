@@ -90,7 +90,6 @@ public class CryptocurrencyController : SydavoBaseController
         if (ApplicationContext?.UserInfo == null)
             throw new UnauthorizedException();
 
-        var userId = ApplicationContext?.UserInfo?.Id;
         var cryptocurrency =
             await _cryptocurrencyService.GetAsync(predicate: b => !b.IsDeleted
                                                                 && b.Id == id,

@@ -37,7 +37,6 @@ namespace Sydavo.Exchange.API.Loyalties
             var user = ApplicationContext?.UserInfo ?? throw new UnauthorizedException(ResponseMessageId.LoginErrorUserNotLogin);
             var profile = await _accountService.GetProfileAsync(user.Id, cancellationToken);
             if (profile == null) throw new UnauthorizedException(ResponseMessageId.LoginErrorUserNotLogin);
-            var detail = (await _userLoyaltySettingService.GetAsync(c => c.Id == user.Id, cancellationToken))!;
             return new GetLoyaltyInformationDto
             {
                 FullName = profile.GetFullName(),
