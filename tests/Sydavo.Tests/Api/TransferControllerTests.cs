@@ -83,7 +83,9 @@ public class TransferControllerTests
         var client = await _factory.SignInAsync();
         var fiat = await client.FiatAsync();
 
+        var open = _factory.OpenToStandIn();
         await client.FundAsync(_factory, 120000);
+        Assert.InRange(_factory.OpenToStandIn(), 0, open + 1);
         await client.PostAsJsonAsync(Deposit + "/directdebit", new
         {
             sourceIban = "IR170170000000101234567001", targetIban = "IR000000000000000000000001", depositIdentity = "dd-1", amount = 30000

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.NetworkInformation;
 using Sydavo.Tests.Commons;
 
 namespace Sydavo.Tests.Api;
@@ -14,9 +13,6 @@ public class WalletControllerTests
     private readonly SydavoFactory _factory;
 
     public WalletControllerTests(SydavoFactory factory) => _factory = factory;
-
-    private int OpenToStandIn() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
-        .Count(c => c.State == TcpState.Established && c.RemoteEndPoint.Port == new Uri(_factory.StandInUrl).Port);
 
     [Fact]
     public async Task A_new_cryptocurrency_gives_every_user_a_wallet_and_keeps_one_published_price()
@@ -70,9 +66,9 @@ public class WalletControllerTests
         foreach (var existing in (await client.GetAsync(BankAccounts).JsonAsync()).EnumerateArray().Where(c => c.GetProperty("cardNumber").GetString() == card))
             await client.DeleteAsync($"{BankAccounts}?id={existing.Id()}").JsonAsync();
 
-        var open = OpenToStandIn();
+        var open = _factory.OpenToStandIn();
         await client.PostAsJsonAsync(BankAccounts, new { cardNumber = card }).JsonAsync();
-        Assert.InRange(OpenToStandIn(), 0, open);
+        Assert.InRange(_factory.OpenToStandIn(), 0, open);
         var account = (await client.GetAsync(BankAccounts).JsonAsync()).EnumerateArray().Single(c => c.GetProperty("cardNumber").GetString() == card);
 
         Assert.Equal("بانک ملت", account.GetProperty("bankName").GetString());

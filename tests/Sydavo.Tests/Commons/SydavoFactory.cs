@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -74,6 +75,12 @@ public class SydavoFactory : IAsyncLifetime
         await _application.DisposeAsync();
         await _standIn.DisposeAsync();
     }
+
+    /// <summary>
+    /// The program's connections to the stand-in that are open now.
+    /// </summary>
+    public int OpenToStandIn() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+        .Count(c => c.State == TcpState.Established && c.RemoteEndPoint.Port == new Uri(StandInUrl).Port);
 
     public AsyncServiceScope Scope() => _application.Services.CreateAsyncScope();
 

@@ -7,7 +7,7 @@ public static class PaymentBootstrapper
 {
     public static IServiceCollection AddPaymentProvider(this IServiceCollection services)
     {
-        services.AddScoped<IPaymentProvider, PaymentProvider>();
+        services.AddHttpClient<IPaymentProvider, PaymentProvider>();
         return services;
     }
 }

@@ -21,15 +21,13 @@ public class PaymentProvider : IPaymentProvider
     private readonly AppSettings _settings;
     private readonly ILogger<PaymentProvider> _logger;
 
-    public PaymentProvider(IOptions<AppSettings> settings, ILogger<PaymentProvider> logger)
+    public PaymentProvider(HttpClient httpClient, IOptions<AppSettings> settings, ILogger<PaymentProvider> logger)
     {
         _logger = logger;
         _settings = settings.Value;
-        _httpClient = new()
-        {
-            BaseAddress = new Uri(_settings.PaymentSetting.BaseUrl),
-            Timeout = TimeSpan.FromSeconds(55)
-        };
+        _httpClient = httpClient;
+        _httpClient.BaseAddress = new Uri(_settings.PaymentSetting.BaseUrl);
+        _httpClient.Timeout = TimeSpan.FromSeconds(55);
     }
     public async Task<GetPaymentRequestResultDto> SendRequestAsync(int amount, string mobile, string factorNumber, string description, string cardNumber, CancellationToken cancellationToken)
     {

@@ -134,7 +134,8 @@ public class JibitValidationProvider:IInformationValidationProvider
         }
         catch (Exception ex)
         {
-            return false;
+            _logger.LogError(ex, response);
+            throw new FailedDependencyException("در حال حاضر سیستم قادر به استعلام نیست، لطفا پس از مدتی مجددا تلاش کنید", new() { new ValidationError("Response", ex.Message) });
         }
     }
 
@@ -156,7 +157,8 @@ public class JibitValidationProvider:IInformationValidationProvider
         }
         catch (Exception ex)
         {
-            return false;
+            _logger.LogError(ex, response);
+            throw new FailedDependencyException("در حال حاضر سیستم قادر به استعلام نیست، لطفا پس از مدتی مجددا تلاش کنید", new() { new ValidationError("Response", ex.Message) });
         }
     }
 
