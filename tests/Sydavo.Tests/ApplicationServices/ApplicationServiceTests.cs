@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using Sydavo.Contracts.Accounts;
 using Sydavo.Contracts.BankTransactions;
+using Sydavo.Contracts.CryptocurrencyWallets;
 using Sydavo.Contracts.Loyalties;
 using Sydavo.Contracts.TransactionRequests.CryptocurrencyTransfers;
 using Sydavo.Contracts.TransactionRequests.CurrencyTransfers;
@@ -121,6 +122,18 @@ public class ApplicationServiceTests
         unknown.SetId(await Step1());
         unknown.SetUserId(userId);
         await Assert.ThrowsAsync<NotFoundException>(() => buys.BuyRequestStep2DirectSydavoAsync(unknown, default));
+
+        var wallets = services.GetRequiredService<IUserCryptocurrencyWalletService>();
+        await wallets.SoftDeleteAsync(await wallets.GetAsync(c => c.UserId == userId && c.Cryptocurrency.Id == cryptocurrency.Id, default), default);
+        var byCard = new CreditCardToSydavoWalletBuyRequestStep2Dto { CardNumber = "6104331234567891" };
+        byCard.SetId(await Step1());
+        byCard.SetUserId(userId);
+        var byCardToSelf = new CreditCardToSelfWalletBuyRequestStep2Dto { CardNumber = byCard.CardNumber, CryptocurrencyPaymentMethodOptions = self.CryptocurrencyPaymentMethodOptions };
+        byCardToSelf.SetId(byCard.Id);
+        byCardToSelf.SetUserId(userId);
+        await Assert.ThrowsAsync<NotFoundException>(() => buys.BuyRequestStep2CreditSydavoAsync(byCard, default));
+        await Assert.ThrowsAsync<NotFoundException>(() => buys.BuyRequestStep2CreditSelfAsync(byCardToSelf, default));
+        await Assert.ThrowsAsync<NotFoundException>(() => buys.BuyRequestStep2CreditSydavoAsync(byCard, default));
 
         await using var after = _factory.Scope();
         var savedBuys = after.ServiceProvider.GetRequiredService<IBuyTransactionRequestService>();

@@ -69,7 +69,7 @@ namespace Sydavo.ApplicationSertvices.TransactionRequests.Dealings
 
             #endregion
 
-            var transaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
+            await using var transaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
 
 
             #region CryptocurrencyWallet

@@ -60,7 +60,7 @@ public partial class BuyTransactionRequestService : BaseService<BuyTransactionRe
             throw new NotFoundException("این شماره کارت برای شما ثبت نشده است، لطفا ابتدا اقدام به ثبت آن نمایید.");
         }
 
-        var dbTransaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
+        await using var dbTransaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
 
         var userCryptocurrencyWallet = await _userCryptocurrencyWalletService.GetAsync(
                                         c => c.UserId == buyRequest.TransactionRequest.UserId &&
